@@ -1,0 +1,11 @@
+using Lanvonex.Setup.Wizard.Shared;
+
+namespace Lanvonex.Setup.Wizard.Result;
+
+public partial class ResultView : System.Windows.Controls.UserControl
+{
+    /// <summary>
+    /// Loads the layout from ResultView.xaml, whose x:Class must name exactly this class.
+    /// </summary>
+    public ResultView() => InitializeComponent();
+}
