@@ -40,7 +40,7 @@ namespace Lanvonex.Setup.Cli
                         Folder: Options.GetValueOrDefault("klasor", @"C:\Lanvonex"),
                         Port: int.TryParse(Options.GetValueOrDefault("port"), out var P) ? P : 80,
                         Mode: Options.GetValueOrDefault("mode") == "iis" ? HostingMode.Iis : HostingMode.WindowsService,
-                        IisSiteName: null, ConnectionString: null, LicenseCode: Code));
+                        PfxPath: null, PfxPassword: null, InstallationCode: Code));
                     break;
                 case SetupAction.Install:
                     await Console.Error.WriteLineAsync("İlk kurulum için --kod=LANVONEX-XXXXX-XXXXX gerekli.");

@@ -218,10 +218,12 @@ public sealed class RealSetupEngine : ISetupEngine
     public Task<IReadOnlyList<IisPrerequisite>> CheckIisPrerequisitesAsync(CancellationToken Args)
             => Driver(Paths_, new SetupConfig { Mode = HostingMode.Iis }).CheckPrerequisitesAsync(Args);
 
-    public IReadOnlyList<SetupStepDefinition> DescribeSteps(SetupPlan Args)
+    public IReadOnlyList<SetupStepDefinition> DescribeSteps(SetupPlan Args) => DescribeSteps(Args.Action, Args.Settings?.Mode ?? Config_?.Mode);
+
+    /// <summary>The step list for an action and hosting mode; the demo engine lists the same.</summary>
+    internal static IReadOnlyList<SetupStepDefinition> DescribeSteps(SetupAction Action, HostingMode? Mode)
     {
         var Steps = new List<SetupStepDefinition> { new("download", "İndiriliyor") };
-        var Mode = Args.Settings?.Mode ?? Config_?.Mode;
         // For IIS the prereq step is always listed, even when InstallPrerequisitesAsync later
         // finds every feature present and skips it.
         if (Mode == HostingMode.Iis || !HostingBundleInstaller.IsRuntimeInstalled())
@@ -229,7 +231,7 @@ public sealed class RealSetupEngine : ISetupEngine
             Steps.Add(new("prereq", "Önkoşullar kuruluyor"));
         }
 
-        if (Args.Action != SetupAction.Install)
+        if (Action != SetupAction.Install)
         {
             Steps.Add(new("backup", "Yedekleniyor"));
         }

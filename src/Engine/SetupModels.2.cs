@@ -8,8 +8,8 @@ public sealed record InstallSettings(
     string Folder,
     int Port,
     HostingMode Mode,
-    string PfxPath,
-    string PfxPassword,
+    string? PfxPath,
+    string? PfxPassword,
     string InstallationCode);
 
 /// <summary>What to do plus the inputs for doing it.</summary>

@@ -34,7 +34,7 @@ public sealed record SetupInspection(
 }
 
 /// <summary>A check on what was typed; <see cref="Valid"/> alone says whether the box should go green.</summary>
-public sealed record CodeCheck(bool Valid, string Message);
+public sealed record CodeCheck(bool Valid, string? Message = null);
 
 /// <summary>
 /// One IIS-side prerequisite, such as a Windows feature or a PowerShell module.

@@ -89,7 +89,7 @@ public sealed class MonitorService : ServiceBase
                 Config = SetupConfig.Load(Paths);
                 if (Config is not null && File.Exists(Paths.ServerDll))
                 {
-                    IHostingDriver Driver = Config.Mode == HostingMode.IIS
+                    IHostingDriver Driver = Config.Mode == HostingMode.Iis
                         ? new IisDriver(Paths, Config, new IisAdmin(Runner), new WindowsFeatures(Runner), new HostingBundleInstaller(Runner, SetupLog_), new CertificateStore(Runner, SetupLog_), Runner, SetupLog_)
                         : new WindowsServiceDriver(Services);
 

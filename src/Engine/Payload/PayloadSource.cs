@@ -23,9 +23,9 @@ internal static class PayloadCommon
 {
     public static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
 
-    /// <summary>Yalnız biçim denetimi: 15 karakter, "LANVONEX-" öneki, 10. karakter '-'.</summary>
+    /// <summary>Yalnız biçim denetimi: 20 karakter, "LANVONEX-" öneki, 15. karakter '-'.</summary>
     public static bool LooksLikeCode(string Args)
-        => Args.Length == 15 && Args.StartsWith("LANVONEX-", StringComparison.OrdinalIgnoreCase) && Args[9] == '-';
+        => Args.Length == 20 && Args.StartsWith("LANVONEX-", StringComparison.OrdinalIgnoreCase) && Args[14] == '-';
 
     public static CodeCheck FormatOnly(string Args)
         => LooksLikeCode(Args)
@@ -112,7 +112,7 @@ public sealed class OnlinePayloadSource : IPayloadSource
     }
 
     /// <summary>Paketi geçici dizine indirir, ilerlemeyi bildirir ve sha256 ile denetler.</summary>
-    public async Task<string> FetchAsync(PayloadManifest Manifest, string Code, IProgress<(long Done, long Total)> Progress, CancellationToken Cancellation)
+    public async Task<string> FetchAsync(PayloadManifest Manifest, string Code, IProgress<(long Received, long Total)> Progress, CancellationToken Cancellation)
     {
         var Tmp_Dir__ = Path.GetTempPath();
         var Base_Dir__ = Path.GetFullPath(Path.Combine(Tmp_Dir__, "TormeRia"));

@@ -25,7 +25,7 @@ public sealed class HostingViewModel : PageViewModel
         ICommand Ileri = new RelayCommand(() =>
         {
             // The mode is written to the wizard only on Next. Toggling alone leaves it unchanged.
-            Wizard.SelectedMode = IsIis_ ? HostingMode.Iis : HostingMode.Service;
+            Wizard.SelectedMode = IsIis_ ? HostingMode.Iis : HostingMode.WindowsService;
             Wizard.ShowSettingsAsync();
         });
 

@@ -1,4 +1,3 @@
-using Lanvonex.Setup.Wizard.Shared;
 using System;
 
 namespace Lanvonex.Setup.Wizard.Progress;

@@ -1,5 +1,3 @@
-using TormeRia.Properties;
-
 namespace Lanvonex.Setup.Wizard.Result;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using Lanvonex.Setup.Wizard.Shared;
-
 namespace Lanvonex.Setup.Wizard.Result;
 
 public partial class ResultView : System.Windows.Controls.UserControl
