@@ -35,6 +35,7 @@ public sealed class RealSetupEngine : ISetupEngine
     private PayloadManifest? Manifest_;
     private IisSite? Adopted_;
     private string SetupExe_;
+    private string? AcceptedCode_;
 
     public RealSetupEngine(IPayloadSource Payload__, SetupLog Log__, ServiceControl Services__, ProcessRunner Runner__)
     {
@@ -196,7 +197,14 @@ public sealed class RealSetupEngine : ISetupEngine
         return (Key?.GetValue("ImagePath") as string)?.Trim().Trim('"');
     }
 
-    public Task<CodeCheck> ValidateCodeAsync(string Code, CancellationToken Cancellation) => cp.ValidateCodeAsync(Code, Cancellation);
+    public async Task<CodeCheck> ValidateCodeAsync(string Code, CancellationToken Cancellation)
+    {
+        var Check = await cp.ValidateCodeAsync(Code, Cancellation);
+        // A code accepted on the Welcome page replaces a stored one that is no longer recognised:
+        // UpdateAsync downloads with it and saves it into kurulum.json once the update succeeds.
+        AcceptedCode_ = Check.Valid ? Code : AcceptedCode_;
+        return Check;
+    }
 
     public Task<bool> IsPortFreeAsync(int Port, CancellationToken Cancellation)
     {
@@ -249,7 +257,14 @@ public sealed class RealSetupEngine : ISetupEngine
         {
             return Plan.Action == SetupAction.Install ? await InstallAsync(Plan, Progress, Cancellation) : await UpdateAsync(Plan, Progress, Cancellation);
         }
-        catch (Exception E) when (E is not OperationCanceledException)
+        catch (OperationCanceledException)
+        {
+            // Only a cancel during the download, which sits outside InstallAsync's and
+            // UpdateAsync's try blocks, gets here: nothing of the new version is on disk yet.
+            cq.Info("İndirme sırasında vazgeçildi.");
+            return new SetupResult(SetupOutcome.Cancelled, Plan.TargetVersion, null, null, null, cq.Path, null);
+        }
+        catch (Exception E)
         {
             cq.Error("Koşum beklenmedik hatayla bitti", E);
             return new SetupResult(SetupOutcome.Failed, Plan.TargetVersion, null, null, null, cq.Path, E.Message);
@@ -267,8 +282,8 @@ public sealed class RealSetupEngine : ISetupEngine
             LastUpdated = DateTimeOffset.Now,
         };
         var Driver = this.Driver(Paths, Config);
-        // The download sits outside the try, so cancelling it propagates out of RunAsync with
-        // nothing on disk to clean up.
+        // The download sits outside the try, so a cancel there reaches RunAsync, which answers
+        // Cancelled with nothing on disk to clean up.
         var Zip = await DownloadAsync(Plan, Args.InstallationCode, Progress, Cancellation);
         try
         {
@@ -326,6 +341,10 @@ public sealed class RealSetupEngine : ISetupEngine
             await MigrateAdoptedAsync(Progress);
         }
         var Config = Config_ ?? throw new InvalidOperationException("kurulum.json bulunamadı; güncelleme yapılamıyor.");
+        if (AcceptedCode_ != null)
+        {
+            Config.InstallationCode = AcceptedCode_;
+        }
         var Paths = Paths_;
         var Driver = this.Driver(Paths, Config);
         var OldVersion = ReadInstalled()?.Version ?? Version.Parse(Config.Version);
@@ -573,9 +592,9 @@ public sealed class RealSetupEngine : ISetupEngine
             return;
         }
 
-        // Names are ordered as ordinal strings and the first three kept, so the version prefix
-        // dominates the ordering before the timestamp does.
-        var Folders = Directory.GetDirectories(Paths.Backup).OrderByDescending(x => x);
+        // The three newest backups are kept, by when their folders were created; the names begin
+        // with the version, which would put 2.9.x above 2.10.x.
+        var Folders = Directory.GetDirectories(Paths.Backup).OrderByDescending(Directory.GetCreationTimeUtc);
         foreach (var Old in Folders.Skip(3))
         {
             cq.Info("Eski yedek siliniyor: " + Old);
