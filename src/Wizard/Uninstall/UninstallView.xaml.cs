@@ -6,7 +6,7 @@ public partial class UninstallView : UserControl
 {
     public UninstallView()
     {
-        // Loads the XAML, which holds only an empty Grid, so this view shows nothing itself.
+        // Loads the layout from UninstallView.xaml.
         InitializeComponent();
     }
 }
