@@ -12,7 +12,7 @@ public sealed class FakeSetupEngine(string Scenario) : ISetupEngine
 {
     private static readonly Version PackageVersion = new(2, 5, 0);
     private static readonly Version OlderVersion = new(2, 4, 1);
-    private static readonly string[] Services = ["LanvonexServer", RealSetupEngine.WorkerServiceName, RealSetupEngine.MonitorServiceName];
+    private static readonly string[] Services = [WindowsServiceDriver.ServiceName, RealSetupEngine.WorkerServiceName, RealSetupEngine.MonitorServiceName];
 
     /// <summary>Long enough for the progress page to be seen, short enough for tests.</summary>
     private static readonly TimeSpan Pause = TimeSpan.FromMilliseconds(250);
@@ -97,7 +97,7 @@ public sealed class FakeSetupEngine(string Scenario) : ISetupEngine
         await StepAsync(Progress, SetupPhase.RollingBack, "health", "Sağlık kontrolü", CancellationToken.None);
         return new SetupResult(SetupOutcome.RolledBack, InstalledVersion, WhatHappened:
             $"Yeni sürüm başlatıldı ama sağlık kontrolü 90 saniye içinde yanıt vermedi. Değişiklikler geri alındı ve {Label} yeniden başlatıldı.",
-            RunningServices: ["LanvonexServer", RealSetupEngine.WorkerServiceName]);
+            RunningServices: [WindowsServiceDriver.ServiceName, RealSetupEngine.WorkerServiceName]);
     }
 
     /// <summary>Reports the step Running, pauses, then reports it Done; only a cancellable token can cut the pause.</summary>

@@ -202,7 +202,11 @@ public sealed class RealSetupEngine : ISetupEngine
         var Check = await cp.ValidateCodeAsync(Code, Cancellation);
         // A code accepted on the Welcome page replaces a stored one that is no longer recognised:
         // UpdateAsync downloads with it and saves it into kurulum.json once the update succeeds.
-        AcceptedCode_ = Check.Valid ? Code : AcceptedCode_;
+        if (Check.Valid)
+        {
+            AcceptedCode_ = Code;
+        }
+
         return Check;
     }
 
