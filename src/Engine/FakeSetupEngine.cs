@@ -72,8 +72,7 @@ public sealed class FakeSetupEngine(string Scenario) : ISetupEngine
 
         if (Plan.Action == SetupAction.Install)
         {
-            var Settings = Plan.Settings!;
-            var Address = (string.IsNullOrEmpty(Settings.PfxPath) ? "http" : "https") + $"://localhost:{Settings.Port}";
+            var Address = RealSetupEngine.Address(new SetupConfig { PfxPath = Plan.Settings!.PfxPath, Port = Plan.Settings.Port });
             return new SetupResult(SetupOutcome.Installed, Plan.TargetVersion, Address, RunningServices: Services);
         }
 

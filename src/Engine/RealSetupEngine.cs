@@ -904,7 +904,7 @@ public sealed class RealSetupEngine : ISetupEngine
         Report(Progress, "prereq", "Önkoşullar kuruldu", StepState.Done, RestartNeeded ? "yeniden başlatma önerilir" : null, Cancellable: false);
     }
 
-    private static string Address(SetupConfig Args)
+    internal static string Address(SetupConfig Args)
         => (string.IsNullOrEmpty(Args.PfxPath) ? "http" : "https") + $"://localhost:{Args.Port}";
 
     private void StartWorker() => cr.Start(WorkerServiceName);
