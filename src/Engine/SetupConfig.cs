@@ -85,6 +85,9 @@ namespace Lanvonex.Setup.Engine
             // The settings folder may not exist yet on a first install.
             Directory.CreateDirectory(Args.Root);
             File.WriteAllText(Args.SettingsFile, JsonSerializer.Serialize(this, Json));
+            // Readers look under DefaultRoot and follow Folder from there, so a record kept in
+            // another root is written there as well.
+            if (Args.Root != SetupPaths.DefaultRoot) Save(SetupPaths.Default);
         }
 
         /// <summary>

@@ -70,6 +70,8 @@ public sealed class WizardViewModel : ObservableObject
         if (Uninstall)
         {
             Title = "LanvonexWorks Kaldırma";
+            // UninstallAsync works on the folder and mode that InspectAsync reads from the record.
+            Inspection = await Engine_.InspectAsync(CancellationToken.None);
             await ShowAsync(new UninstallViewModel(this));
         }
         else

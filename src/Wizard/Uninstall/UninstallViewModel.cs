@@ -12,8 +12,7 @@ public sealed class UninstallViewModel : PageViewModel
 
     public UninstallViewModel(WizardViewModel Wizard) : base(Wizard)
     {
-        // Inspection may be null when started in uninstall mode, so the listed paths fall back to
-        // the default root.
+        // With nothing installed, the listed paths fall back to the default root.
         string Root = Wizard.Inspection?.Installed?.Folder ?? @"C:\Lanvonex";
         Removed = new[]
         {
