@@ -135,15 +135,17 @@ public sealed class RealSetupEngine : ISetupEngine
         var Site = Adopted_ ?? throw new InvalidOperationException("Benimsenecek site yok.");
         var Paths = SetupPaths.Default;
         Report(Progress, "backup", $"Mevcut IIS kurulumu C:\\Lanvonex düzenine taşınıyor", StepState.Running, Indeterminate: true, Cancellable: false);
-        // Bindings "*:16969:" / "IP:port:host" — ilk sayısal port; yoksa IIS varsayılan 80.
+        // Bindings "http/*:16969:" / "https/IP:port:host" — önce http bağlamalarının ilk sayısal
+        // portu, yoksa https'ninki; hiç yoksa IIS varsayılan 80.
         // Site adı/havuz adı korunur.
-        var Port = Site.Bindings.Select(x => x.Split(':')).Where(x => x.Length >= 2 && int.TryParse(x[1], out _)).Select(x => int.Parse(x[1])).FirstOrDefault(80);
-        // Https only changes the completion log message; the new config carries no PfxPath.
+        var Port = Site.Bindings.OrderBy(x => x.StartsWith("https", StringComparison.OrdinalIgnoreCase)).Select(x => x.Split(':')).Where(x => x.Length >= 2 && int.TryParse(x[1], out _)).Select(x => int.Parse(x[1])).FirstOrDefault(80);
+        // The new config carries no PfxPath; a site bound only over https is probed over https.
         var Https = Site.Bindings.Any(x => x.StartsWith("https", StringComparison.OrdinalIgnoreCase));
         var Config = new SetupConfig
         {
             Version = (DllVersion(Path.Combine(Site.PhysicalPath, "Lanvonex.Server.dll")) ?? new Version(0, 0, 0)).ToString(3),
             Mode = HostingMode.Iis, Folder = Paths.Root, Port = Port,
+            IisHttps = Https && !Site.Bindings.Any(x => x.StartsWith("http/", StringComparison.OrdinalIgnoreCase)),
             IisSiteName = Site.Name, IisAppPoolName = Site.AppPool.Length > 0 ? Site.AppPool : Site.Name,
             LastUpdated = null,
         };
@@ -905,7 +907,7 @@ public sealed class RealSetupEngine : ISetupEngine
     }
 
     internal static string Address(SetupConfig Args)
-        => (string.IsNullOrEmpty(Args.PfxPath) ? "http" : "https") + $"://localhost:{Args.Port}";
+        => (string.IsNullOrEmpty(Args.PfxPath) && !Args.IisHttps ? "http" : "https") + $"://localhost:{Args.Port}";
 
     private void StartWorker() => cr.Start(WorkerServiceName);
 
@@ -953,7 +955,8 @@ public sealed class RealSetupEngine : ISetupEngine
 
     private static void MoveDirectory(string Source, string Target)
     {
-        if (!Directory.Exists(Source))
+        // A source that already is the target stays where it is; deleting the target would delete it.
+        if (!Directory.Exists(Source) || string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(Source)), Path.TrimEndingDirectorySeparator(Path.GetFullPath(Target)), StringComparison.OrdinalIgnoreCase))
         {
             return;
         }

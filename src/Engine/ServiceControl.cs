@@ -74,7 +74,7 @@ namespace Lanvonex.Setup.Engine
             CheckName(Name);
             // Built the same way as in Create so both paths quote the executable the same way.
             var Command = Arguments.Length == 0 ? $"\"\\\"{BinPath}\\\"\"" : $"\"\\\"{BinPath}\\\" {Arguments}\"";
-            Run($"config {Name} binPath= {Command}", Throw: false);
+            Run($"config {Name} binPath= {Command}");
         }
 
         /// <summary>

@@ -31,6 +31,10 @@ namespace Lanvonex.Setup.Engine
         [JsonPropertyName("pfxYol")]
         public string? PfxPath { get; set; }
 
+        /// <summary>Benimsenen site yalnız https ile bağlı; sertifikası IIS'te kalır, PfxPath boştur.</summary>
+        [JsonPropertyName("iisHttps")]
+        public bool IisHttps { get; set; }
+
         [JsonPropertyName("pfxSifre")]
         public string? PfxPasswordProtected { get; set; }
 

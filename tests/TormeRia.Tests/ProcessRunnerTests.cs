@@ -40,4 +40,15 @@ public class ProcessRunnerTests
 
         Assert.Equal("Site oluşturma başarısız (5): kilitli", Error.Message);
     }
+
+    [Fact]
+    public void SetBinPathThrowsWhenScFails()
+    {
+        var Root = Directory.CreateTempSubdirectory("tormeria-").FullName;
+        var Services = new ServiceControl(new SetupLog(new SetupPaths(Root)), NewRunner());
+
+        var Error = Assert.Throws<InvalidOperationException>(() => Services.SetBinPath("TormeRiaYokServis", "TormeRia.exe", "--watch"));
+
+        Assert.StartsWith("sc config başarısız", Error.Message);
+    }
 }

@@ -7,17 +7,18 @@ namespace Lanvonex.Setup.Engine.Monitor;
 /// YALNIZ müdahale/hata anlarında yazılır. Olay kaynağı yoksa olay günlüğü denemesi sessizce geçilir.</summary>
 public sealed class MonitorLog
 {
-    private readonly string Path_;
+    private readonly string Dir_;
     private readonly object Gate_ = new();
 
     public MonitorLog(SetupPaths Paths)
     {
         // Kurulu kök yoksa TEMP'e yazılır.
-        var LogDir = Directory.Exists(Paths.Root) ? Paths.Log : System.IO.Path.GetTempPath();
-        Directory.CreateDirectory(LogDir);
-        // Ay başına yeni dosya.
-        Path_ = System.IO.Path.Combine(LogDir, $"monitor-{DateTime.Now:yyyy-MM}.log");
+        Dir_ = Directory.Exists(Paths.Root) ? Paths.Log : System.IO.Path.GetTempPath();
+        Directory.CreateDirectory(Dir_);
     }
+
+    // Ay başına yeni dosya: ad her kayıtta o anın ayından kurulur.
+    private string Path_ => System.IO.Path.Combine(Dir_, $"monitor-{DateTime.Now:yyyy-MM}.log");
 
     public void Info(string Args) => Write("", Args, null);
 

@@ -139,12 +139,12 @@ public sealed class SettingsViewModel : PageViewModel
 
         PortBusy_ = true;
         var Free = await Wizard.Engine.IsPortFreeAsync(Port.Value, CancellationToken.None);
-        PortBusy_ = false;
 
         // Apply the result only if the text still parses to the same port. A slower, older check
-        // must not overwrite the warning for a newer entry.
+        // must not overwrite the warning for a newer entry, nor end its busy state.
         if (Port == this.Port)
         {
+            PortBusy_ = false;
             PortWarning = Free ? null : $"{Port} portu başka bir uygulama tarafından kullanılıyor.";
         }
 

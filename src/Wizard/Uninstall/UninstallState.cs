@@ -1,6 +1,6 @@
 namespace Lanvonex.Setup.Wizard.Uninstall;
 
 /// <summary>
-/// Steps run in order: Confirm, Running, Done.
+/// Steps run in order: Confirm, Running, then Done, or Failed when the engine throws.
 /// </summary>
-public enum UninstallState { Confirm, Running, Done }
+public enum UninstallState { Confirm, Running, Done, Failed }

@@ -79,8 +79,17 @@ public sealed class UninstallViewModel : PageViewModel
         RelayCommand.Refresh();
         // Progress invokes Apply on the context that created it, here the UI thread, so Steps can
         // be edited directly.
-        await Wizard.Engine.UninstallAsync(new Progress<SetupStepProgress>(Apply), CancellationToken.None);
-        State = UninstallState.Done;
+        try
+        {
+            await Wizard.Engine.UninstallAsync(new Progress<SetupStepProgress>(Apply), CancellationToken.None);
+            State = UninstallState.Done;
+        }
+        catch (Exception E)
+        {
+            // A failed run still ends, so the window can be closed; the footer says why.
+            FooterNote = "Kaldırma tamamlanamadı: " + E.Message;
+            State = UninstallState.Failed;
+        }
         Buttons = CloseButtons;
         RelayCommand.Refresh();
     }
