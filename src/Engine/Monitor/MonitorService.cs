@@ -117,8 +117,7 @@ public sealed class MonitorService : ServiceBase
 
     private static async Task TickWebAsync(SetupConfig Config, IHostingDriver Driver, HealthWatch Health, HttpClient Http, MonitorLog Log, CancellationToken Cancellation)
     {
-        var Scheme = string.IsNullOrEmpty(Config.PfxPath) && !Config.IisHttps ? "http" : "https";
-        var Url = $"{Scheme}://localhost:{Config.Port}/saglik";
+        var Url = RealSetupEngine.Address(Config) + "/saglik";
 
         var Healthy = false;
         try
