@@ -3,15 +3,13 @@ using System.Security.Principal;
 
 namespace Lanvonex.Setup.Engine;
 
-using Environment = System.Environment;
-
 // Helpers for checking administrator rights and re-launching the process elevated through a
 // UAC prompt.
 public static class Elevation {
     // True when the current process holds the local administrators group.
     public static bool IsElevated() {
-        using WindowsIdentity Current__ = WindowsIdentity.GetCurrent();
-        return new WindowsPrincipal(Current__).IsInRole(WindowsBuiltInRole.Administrator);
+        using WindowsIdentity Current = WindowsIdentity.GetCurrent();
+        return new WindowsPrincipal(Current).IsInRole(WindowsBuiltInRole.Administrator);
     }
 
     // Re-launches this same executable with the given arguments through ShellExecute's `runas`
@@ -20,23 +18,23 @@ public static class Elevation {
     // for the verb to apply.
     public static bool TryRelaunchElevated(string[] Args) {
         // ProcessPath can be null; an empty path returns false before any prompt appears.
-        string Path__ = Environment.ProcessPath ?? "";
-        if (Path__.Length == 0) { return false; }
+        string ExePath = Environment.ProcessPath ?? "";
+        if (ExePath.Length == 0) { return false; }
 
-        ProcessStartInfo Startinfo__ = new(Path__) {
+        ProcessStartInfo StartInfo = new(ExePath) {
             UseShellExecute = true,
             Verb = "runas",
         };
         // ArgumentList keeps each argument separate, so arguments containing spaces reach the
         // elevated process intact.
-        foreach (string Arg__ in Args) {
-            Startinfo__.ArgumentList.Add(Arg__);
+        foreach (string Arg in Args) {
+            StartInfo.ArgumentList.Add(Arg);
         }
 
         try {
             // With shell execute, Process.Start can return null without starting a new process;
             // that counts as a failed relaunch.
-            return Process.Start(Startinfo__) is not null;
+            return Process.Start(StartInfo) is not null;
         }
         catch (System.ComponentModel.Win32Exception) {
             // ERROR_CANCELLED — the person chose No on the UAC prompt.

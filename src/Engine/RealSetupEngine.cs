@@ -22,10 +22,10 @@ public sealed class RealSetupEngine : ISetupEngine
     // İzleyici servis — yönetilen iki servisi (LanvonexServer + LanvonexWorker) izler, düşerse yeniden başlatır, her
     // müdahaleyi Olay Günlüğü'ne yazar. Setup EXE'sinin --watch moduyla çalışır.
     public const string MonitorServiceName = "LanvonexMonitor";
-    private IPayloadSource cp;
-    private SetupLog cq;
-    private ServiceControl cr;
-    private ProcessRunner cs;
+    private IPayloadSource Payload_;
+    private SetupLog Log_;
+    private ServiceControl Services_;
+    private ProcessRunner Runner_;
     private readonly IisAdmin Iis_;
     private readonly WindowsFeatures Features_;
     private readonly HostingBundleInstaller Bundle_;
@@ -37,16 +37,16 @@ public sealed class RealSetupEngine : ISetupEngine
     private string SetupExe_;
     private string? AcceptedCode_;
 
-    public RealSetupEngine(IPayloadSource Payload__, SetupLog Log__, ServiceControl Services__, ProcessRunner Runner__)
+    public RealSetupEngine(IPayloadSource Payload, SetupLog Log, ServiceControl Services, ProcessRunner Runner)
     {
-        cp = Payload__;
-        cq = Log__;
-        cr = Services__;
-        cs = Runner__;
-        Iis_ = new IisAdmin(cs);
-        Features_ = new WindowsFeatures(cs);
-        Bundle_ = new HostingBundleInstaller(cs, cq);
-        Certificates_ = new CertificateStore(cs, cq);
+        Payload_ = Payload;
+        Log_ = Log;
+        Services_ = Services;
+        Runner_ = Runner;
+        Iis_ = new IisAdmin(Runner_);
+        Features_ = new WindowsFeatures(Runner_);
+        Bundle_ = new HostingBundleInstaller(Runner_, Log_);
+        Certificates_ = new CertificateStore(Runner_, Log_);
         Paths_ = SetupPaths.Default;
         SetupExe_ = SetupPaths.Default.SetupExe;
     }
@@ -62,7 +62,7 @@ public sealed class RealSetupEngine : ISetupEngine
             Paths_ = new SetupPaths(Config_.Folder);
         }
         var Installed = ReadInstalled();
-        Manifest_ = await cp.GetManifestAsync(Args);
+        Manifest_ = await Payload_.GetManifestAsync(Args);
         var Version = Manifest_?.Version ?? typeof(RealSetupEngine).Assembly.GetName().Version ?? new(0, 0, 0);
         var Valid = true;
         var Code = Config_?.InstallationCode;
@@ -70,9 +70,9 @@ public sealed class RealSetupEngine : ISetupEngine
         {
             // The stored code is checked only when something is installed and the manifest was
             // reached; otherwise Valid stays true. A missing stored code counts as invalid.
-            Valid = Code != null && (await cp.ValidateCodeAsync(Code, Args)).Valid;
+            Valid = Code != null && (await Payload_.ValidateCodeAsync(Code, Args)).Valid;
         }
-        cq.Info($"İnceleme: kurulu={Installed?.Version.ToString(3) ?? "yok"} kip={Installed?.Mode.ToString() ?? "-"} paket={Version.ToString(3)} erişim={Manifest_ != null} kod={Valid}");
+        Log_.Info($"İnceleme: kurulu={Installed?.Version.ToString(3) ?? "yok"} kip={Installed?.Mode.ToString() ?? "-"} paket={Version.ToString(3)} erişim={Manifest_ != null} kod={Valid}");
         return new SetupInspection(Version, Installed, Manifest_ != null, Valid, Code);
     }
 
@@ -113,7 +113,7 @@ public sealed class RealSetupEngine : ISetupEngine
         }
 
         var AdoptedVersion = DllVersion(Path.Combine(Adopted_.PhysicalPath, "Lanvonex.Server.dll")) ?? new Version(0, 0, 0);
-        cq.Info($"Elle kurulmuş IIS sitesi bulundu: {Adopted_.Name} → {Adopted_.PhysicalPath} ({AdoptedVersion.ToString(3)})");
+        Log_.Info($"Elle kurulmuş IIS sitesi bulundu: {Adopted_.Name} → {Adopted_.PhysicalPath} ({AdoptedVersion.ToString(3)})");
         return new InstalledState(AdoptedVersion, HostingMode.Iis, Adopted_.PhysicalPath, null, Adopted_.State == "Started",
             $"Mevcut IIS kurulumu bulundu (site {Adopted_.Name}). Güncellemeyle C:\\Lanvonex düzenine taşınır; site adı ve ayarlar korunur.");
     }
@@ -157,9 +157,9 @@ public sealed class RealSetupEngine : ISetupEngine
             // pool stop and the move, which fail on locked files.
             Thread.Sleep(2000);
             Iis_.StopAppPool(Config.IisAppPoolName);
-            cr.Stop(WorkerServiceName);
+            Services_.Stop(WorkerServiceName);
             Directory.CreateDirectory(Paths.Root);
-            cq.Relocate(Paths.Log);
+            Log_.Relocate(Paths.Log);
             MoveDirectory(Site.PhysicalPath, Paths.App);
             // The marker is removed at the new path; left in place, the site would keep serving
             // the offline page.
@@ -175,7 +175,7 @@ public sealed class RealSetupEngine : ISetupEngine
                 // Paths.WorkerExe.
                 if (!string.Equals(Path.GetFullPath(WorkerDir), Path.GetFullPath(Paths.Worker), StringComparison.OrdinalIgnoreCase))
                 {
-                    cr.Delete(WorkerServiceName);
+                    Services_.Delete(WorkerServiceName);
                     MoveDirectory(WorkerDir, Paths.Worker);
                 }
             }
@@ -188,7 +188,7 @@ public sealed class RealSetupEngine : ISetupEngine
         Adopted_ = null;
         SetupExe_ = SetupExePath(Paths);
         UninstallRegistry.Write(Paths, Version.Parse(Config.Version), SetupExe_);
-        cq.Info($"Göç tamamlandı: {Site.PhysicalPath} → {Paths.App}; site {Config.IisSiteName}, havuz {Config.IisAppPoolName}, port {Port}{(Https ? " (https — sertifika IIS'te kaldı)" : "")}");
+        Log_.Info($"Göç tamamlandı: {Site.PhysicalPath} → {Paths.App}; site {Config.IisSiteName}, havuz {Config.IisAppPoolName}, port {Port}{(Https ? " (https — sertifika IIS'te kaldı)" : "")}");
         Report(Progress, "backup", "Mevcut kurulum C:\\Lanvonex düzenine taşındı", StepState.Done, Paths.App, Cancellable: false);
     }
 
@@ -201,7 +201,7 @@ public sealed class RealSetupEngine : ISetupEngine
 
     public async Task<CodeCheck> ValidateCodeAsync(string Code, CancellationToken Cancellation)
     {
-        var Check = await cp.ValidateCodeAsync(Code, Cancellation);
+        var Check = await Payload_.ValidateCodeAsync(Code, Cancellation);
         // A code accepted on the Welcome page replaces a stored one that is no longer recognised:
         // UpdateAsync downloads with it and saves it into kurulum.json once the update succeeds.
         if (Check.Valid)
@@ -258,7 +258,7 @@ public sealed class RealSetupEngine : ISetupEngine
 
     public async Task<SetupResult> RunAsync(SetupPlan Plan, IProgress<SetupStepProgress>? Progress, CancellationToken Cancellation)
     {
-        cq.Info($"Koşum: {Plan.Action} → {Plan.TargetVersion.ToString(3)}");
+        Log_.Info($"Koşum: {Plan.Action} → {Plan.TargetVersion.ToString(3)}");
         try
         {
             return Plan.Action == SetupAction.Install ? await InstallAsync(Plan, Progress, Cancellation) : await UpdateAsync(Plan, Progress, Cancellation);
@@ -267,13 +267,13 @@ public sealed class RealSetupEngine : ISetupEngine
         {
             // Only a cancel during the download, which sits outside InstallAsync's and
             // UpdateAsync's try blocks, gets here: nothing of the new version is on disk yet.
-            cq.Info("İndirme sırasında vazgeçildi.");
-            return new SetupResult(SetupOutcome.Cancelled, Plan.TargetVersion, null, null, null, cq.Path, null);
+            Log_.Info("İndirme sırasında vazgeçildi.");
+            return new SetupResult(SetupOutcome.Cancelled, Plan.TargetVersion, null, null, null, Log_.Path, null);
         }
         catch (Exception E)
         {
-            cq.Error("Koşum beklenmedik hatayla bitti", E);
-            return new SetupResult(SetupOutcome.Failed, Plan.TargetVersion, null, null, null, cq.Path, E.Message);
+            Log_.Error("Koşum beklenmedik hatayla bitti", E);
+            return new SetupResult(SetupOutcome.Failed, Plan.TargetVersion, null, null, null, Log_.Path, E.Message);
         }
     }
 
@@ -295,7 +295,7 @@ public sealed class RealSetupEngine : ISetupEngine
         {
             await InstallPrerequisitesAsync(Driver, Zip, Progress);
             Directory.CreateDirectory(Paths.Root);
-            cq.Relocate(Paths.Log);
+            Log_.Relocate(Paths.Log);
             await ExtractAsync(Zip, Paths, Progress, Cancellation);
             // This runs after the extract: a kept config.lanvonex or keys folder is restored only when
             // the package did not ship its own.
@@ -318,22 +318,22 @@ public sealed class RealSetupEngine : ISetupEngine
             RegisterMonitor(Paths);
             Paths_ = Paths;
             Config_ = Config;
-            cq.Info("Kurulum tamamlandı.");
-            return new SetupResult(SetupOutcome.Installed, Plan.TargetVersion, Address(Config), null, null, cq.Path, null, new[] { "LanvonexServer", WorkerServiceName, MonitorServiceName });
+            Log_.Info("Kurulum tamamlandı.");
+            return new SetupResult(SetupOutcome.Installed, Plan.TargetVersion, Address(Config), null, null, Log_.Path, null, new[] { "LanvonexServer", WorkerServiceName, MonitorServiceName });
         }
         catch (OperationCanceledException)
         {
-            cq.Info("Kurulumdan vazgeçildi; temizleniyor.");
+            Log_.Info("Kurulumdan vazgeçildi; temizleniyor.");
             // Cancel and failure both remove the service registrations and the settings file; only
             // cancel also deletes App and Worker.
             Cleanup(Paths, Driver, DeleteFiles: true);
-            return new SetupResult(SetupOutcome.Cancelled, Plan.TargetVersion, null, null, null, cq.Path, null);
+            return new SetupResult(SetupOutcome.Cancelled, Plan.TargetVersion, null, null, null, Log_.Path, null);
         }
         catch (Exception E)
         {
-            cq.Error("Kurulum başarısız; servis kayıtları kaldırılıyor (dosyalar inceleme için bırakıldı)", E);
+            Log_.Error("Kurulum başarısız; servis kayıtları kaldırılıyor (dosyalar inceleme için bırakıldı)", E);
             Cleanup(Paths, Driver, DeleteFiles: false);
-            return new SetupResult(SetupOutcome.Failed, Plan.TargetVersion, null, null, null, cq.Path, E.Message);
+            return new SetupResult(SetupOutcome.Failed, Plan.TargetVersion, null, null, null, Log_.Path, E.Message);
         }
     }
 
@@ -367,9 +367,9 @@ public sealed class RealSetupEngine : ISetupEngine
             Report(Progress, "backup", "Yedekleniyor", StepState.Running, Indeterminate: true, Cancellable: false);
             // The monitor is stopped before the services it watches; while it runs it would
             // restart LanvonexServer or LanvonexWorker in the middle of the backup move.
-            cr.Stop(MonitorServiceName);
+            Services_.Stop(MonitorServiceName);
             Driver.Stop();
-            cr.Stop(WorkerServiceName);
+            Services_.Stop(WorkerServiceName);
             // Backup moves the folders rather than copying them, so the extract lands in empty App
             // and Worker folders. From here on BackupFolder is non-null, and a failure means a
             // rollback instead of a simple restart.
@@ -400,8 +400,8 @@ public sealed class RealSetupEngine : ISetupEngine
             // removed by a failed run.
             PruneBackups(Paths);
             RegisterMonitor(Paths);
-            cq.Info($"Güncelleme tamamlandı; kesinti {Downtime.Elapsed.TotalSeconds:0} sn.");
-            return new SetupResult(SetupOutcome.Updated, Plan.TargetVersion, null, Downtime.Elapsed, BackupFolder, cq.Path, null, new[] { "LanvonexServer", WorkerServiceName, MonitorServiceName });
+            Log_.Info($"Güncelleme tamamlandı; kesinti {Downtime.Elapsed.TotalSeconds:0} sn.");
+            return new SetupResult(SetupOutcome.Updated, Plan.TargetVersion, null, Downtime.Elapsed, BackupFolder, Log_.Path, null, new[] { "LanvonexServer", WorkerServiceName, MonitorServiceName });
         }
         catch (Exception E)
         {
@@ -418,13 +418,13 @@ public sealed class RealSetupEngine : ISetupEngine
             {
                 Reason = E.Message;
             }
-            cq.Error($"Güncelleme kesildi; geri alınıyor: {Reason} ({E.Message})");
+            Log_.Error($"Güncelleme kesildi; geri alınıyor: {Reason} ({E.Message})");
             // With no backup yet, the files are untouched, but the monitor, server and worker may
             // already be stopped, so all three are started again.
             if (BackupFolder == null)
             {
                 TryStart(Driver); // Yedek alınmadan kesildi → dosyalar yerinde; servisler yeniden başlatılır.
-                return new SetupResult(E is OperationCanceledException ? SetupOutcome.Cancelled : SetupOutcome.Failed, OldVersion, null, null, null, cq.Path, Reason);
+                return new SetupResult(E is OperationCanceledException ? SetupOutcome.Cancelled : SetupOutcome.Failed, OldVersion, null, null, null, Log_.Path, Reason);
             }
             var RolledBack = await RollBackAsync(Paths, Driver, BackupFolder, Config, Progress);
             Downtime.Stop();
@@ -432,8 +432,8 @@ public sealed class RealSetupEngine : ISetupEngine
                     ? $"Vazgeçtiniz. Değişiklikler geri alındı ve {OldVersion.ToString(3)} yeniden başlatıldı."
                     : $"{Reason} Değişiklikler geri alındı ve {OldVersion.ToString(3)} yeniden başlatıldı.";
             return RolledBack
-                    ? new SetupResult(SetupOutcome.RolledBack, OldVersion, null, null, null, cq.Path, Message, new[] { "LanvonexServer", WorkerServiceName })
-                    : new SetupResult(SetupOutcome.Failed, OldVersion, null, null, null, cq.Path, $"{Reason} Geri alma da tamamlanamadı — yedek: {BackupFolder}");
+                    ? new SetupResult(SetupOutcome.RolledBack, OldVersion, null, null, null, Log_.Path, Message, new[] { "LanvonexServer", WorkerServiceName })
+                    : new SetupResult(SetupOutcome.Failed, OldVersion, null, null, null, Log_.Path, $"{Reason} Geri alma da tamamlanamadı — yedek: {BackupFolder}");
         }
     }
 
@@ -443,7 +443,7 @@ public sealed class RealSetupEngine : ISetupEngine
         var Driver = this.Driver(Paths_, Config);
         Report(Progress, "services", "Servisler durduruluyor", StepState.Running, Indeterminate: true, Cancellable: false);
         // Monitor ÖNCE silinir: yoksa silinen servisleri yeniden başlatır.
-        await Task.Run(() => { cr.Delete(MonitorServiceName); Driver.Unregister(); cr.Delete(WorkerServiceName); }, CancellationToken.None);
+        await Task.Run(() => { Services_.Delete(MonitorServiceName); Driver.Unregister(); Services_.Delete(WorkerServiceName); }, CancellationToken.None);
         Report(Progress, "services", "Servisler durduruldu ve kaydı silindi", StepState.Done, Cancellable: false);
         Report(Progress, "files", "Uygulama dosyaları kaldırılıyor", StepState.Running, Indeterminate: true, Cancellable: false);
         await Task.Run(() =>
@@ -459,7 +459,7 @@ public sealed class RealSetupEngine : ISetupEngine
             UninstallRegistry.Remove();
         }, CancellationToken.None);
         Report(Progress, "files", "Uygulama dosyaları kaldırıldı", StepState.Done, Cancellable: false);
-        cq.Info(@"Kaldırıldı; config.lanvonex/keys/yedek/log/kurulum.json yerinde.");
+        Log_.Info(@"Kaldırıldı; config.lanvonex/keys/yedek/log/kurulum.json yerinde.");
     }
 
     // ---------------- E I Ş L E M L E R ----------------
@@ -467,7 +467,7 @@ public sealed class RealSetupEngine : ISetupEngine
     private async Task<string> DownloadAsync(SetupPlan Plan, string Code, IProgress<SetupStepProgress>? Progress, CancellationToken Cancellation)
     {
         // The manifest fetched by InspectAsync is reused when present.
-        var Manifest = Manifest_ ?? await cp.GetManifestAsync(Cancellation) ?? throw new InvalidOperationException("Paket bildirimine ulaşılamadı.");
+        var Manifest = Manifest_ ?? await Payload_.GetManifestAsync(Cancellation) ?? throw new InvalidOperationException("Paket bildirimine ulaşılamadı.");
         var RunningTitle = "İndiriliyor";
         Report(Progress, "download", RunningTitle, StepState.Running, Indeterminate: true);
         var Reports = new Progress<(long Done, long Total)>(x =>
@@ -477,7 +477,7 @@ public sealed class RealSetupEngine : ISetupEngine
             var Percent = x.Total > 0 ? x.Done * 100.0 / x.Total : 0;
             Report(Progress, "download", RunningTitle, StepState.Running, $"{x.Done / 1048576} / {x.Total / 1048576} MB · %{Percent:0}", Percent);
         });
-        var File = await cp.FetchAsync(Manifest, Code, Reports, Cancellation);
+        var File = await Payload_.FetchAsync(Manifest, Code, Reports, Cancellation);
         Report(Progress, "download", "İndirildi", StepState.Done, $"{new FileInfo(File).Length / 1048576} MB");
         return File;
     }
@@ -528,39 +528,39 @@ public sealed class RealSetupEngine : ISetupEngine
             }
         }, Cancellation);
         Report(Progress, "copy", "Dosyalar kopyalandı", StepState.Done, Cancellable: false);
-        cq.Info("Paket açıldı: " + Paths.Root);
+        Log_.Info("Paket açıldı: " + Paths.Root);
     }
 
     private void RegisterMonitor(SetupPaths Paths)
     {
         MonitorLog.EnsureEventSource();
         // An existing monitor is repointed at SetupExe_, which can change between runs.
-        if (!cr.Exists(MonitorServiceName))
+        if (!Services_.Exists(MonitorServiceName))
         {
-            cr.Create(MonitorServiceName, "SyvaLor İzleyici", "SyvaLor izleyici servisi — web sunucusu ve görev servisini izler, düşerse yeniden başlatır (müdahaleler Olay Günlüğü'nde).", SetupExe_, "--watch");
+            Services_.Create(MonitorServiceName, "SyvaLor İzleyici", "SyvaLor izleyici servisi — web sunucusu ve görev servisini izler, düşerse yeniden başlatır (müdahaleler Olay Günlüğü'nde).", SetupExe_, "--watch");
         }
         else
         {
-            cr.SetBinPath(MonitorServiceName, SetupExe_, "--watch");
+            Services_.SetBinPath(MonitorServiceName, SetupExe_, "--watch");
         }
 
         try
         {
             // A monitor that fails to start is only logged; the install or update still succeeds.
-            cr.Start(MonitorServiceName);
+            Services_.Start(MonitorServiceName);
         }
         catch (Exception E)
         {
-            cq.Error("LanvonexMonitor başlatılamadı (kurulum yine tamam)", E);
+            Log_.Error("LanvonexMonitor başlatılamadı (kurulum yine tamam)", E);
         }
     }
 
     private void RegisterWorker(SetupPaths Paths)
     {
         // An existing worker keeps its registration unchanged.
-        if (!cr.Exists(WorkerServiceName))
+        if (!Services_.Exists(WorkerServiceName))
         {
-            cr.Create(WorkerServiceName, "SyvaLor Görev Servisi", "SyvaLor zamanlanmış görev servisi (Worker) — görevleri merkez veritabanından okur, koşumları ayrı process'te çalıştırır.", Paths.WorkerExe, "");
+            Services_.Create(WorkerServiceName, "SyvaLor Görev Servisi", "SyvaLor zamanlanmış görev servisi (Worker) — görevleri merkez veritabanından okur, koşumları ayrı process'te çalıştırır.", Paths.WorkerExe, "");
         }
     }
 
@@ -575,7 +575,7 @@ public sealed class RealSetupEngine : ISetupEngine
         Directory.CreateDirectory(Folder);
         MoveDirectory(Paths.App, Path.Combine(Folder, "app"));
         MoveDirectory(Paths.Worker, Path.Combine(Folder, "worker"));
-        cq.Info("Yedek: " + Folder);
+        Log_.Info("Yedek: " + Folder);
         return Folder;
     }
 
@@ -603,7 +603,7 @@ public sealed class RealSetupEngine : ISetupEngine
         var Folders = Directory.GetDirectories(Paths.Backup).OrderByDescending(Directory.GetCreationTimeUtc);
         foreach (var Old in Folders.Skip(3))
         {
-            cq.Info("Eski yedek siliniyor: " + Old);
+            Log_.Info("Eski yedek siliniyor: " + Old);
             DeleteDirectory(Old);
         }
     }
@@ -636,12 +636,12 @@ public sealed class RealSetupEngine : ISetupEngine
             // The backup folder is deleted even when the restored version fails its health check;
             // its app and worker contents have already been moved back.
             Directory.Delete(BackupFolder, true);
-            cq.Info("Geri alma tamamlandı.");
+            Log_.Info("Geri alma tamamlandı.");
             return Healthy;
         }
         catch (Exception E)
         {
-            cq.Error("Geri alma başarısız", E);
+            Log_.Error("Geri alma başarısız", E);
             return false;
         }
     }
@@ -657,7 +657,7 @@ public sealed class RealSetupEngine : ISetupEngine
         var Since = DateTime.Now.AddMinutes(-1);
         if (!await ProbeHealthAsync(Config, Driver) || !Driver.IsRunning())
         {
-            cq.Error($"Sağlık kontrolü geçmedi — adres {Address(Config)}/saglik; {Driver.Describe()}");
+            Log_.Error($"Sağlık kontrolü geçmedi — adres {Address(Config)}/saglik; {Driver.Describe()}");
             DumpEventLog(Since);
             // This is also thrown when the driver reports the server stopped, not only on timeout.
             throw new InvalidOperationException($"Yeni sürüm başlatıldı ama sağlık kontrolü {HealthTimeout.TotalSeconds:0} saniye içinde yanıt vermedi.");
@@ -687,7 +687,7 @@ public sealed class RealSetupEngine : ISetupEngine
                 var Body = await Http.GetStringAsync(Address(Config) + "/saglik");
                 if (Body.Trim() == "ok")
                 {
-                    cq.Info($"/saglik ok ({Clock.Elapsed.TotalSeconds:0} sn)");
+                    Log_.Info($"/saglik ok ({Clock.Elapsed.TotalSeconds:0} sn)");
                     return true;
                 }
 
@@ -706,7 +706,7 @@ public sealed class RealSetupEngine : ISetupEngine
                 LastRunningCheck = Clock.Elapsed.TotalSeconds;
                 if (!Driver.IsRunning())
                 {
-                    cq.Error($"Sunucu sağlık beklenirken durdu ({Clock.Elapsed.TotalSeconds:0} sn); son hata: {LastError}");
+                    Log_.Error($"Sunucu sağlık beklenirken durdu ({Clock.Elapsed.TotalSeconds:0} sn); son hata: {LastError}");
                     return false;
                 }
             }
@@ -714,7 +714,7 @@ public sealed class RealSetupEngine : ISetupEngine
             await Task.Delay(1000);
         }
 
-        cq.Error("Sağlık zaman aşımı; son hata: " + LastError);
+        Log_.Error("Sağlık zaman aşımı; son hata: " + LastError);
         return false;
     }
 
@@ -752,13 +752,13 @@ public sealed class RealSetupEngine : ISetupEngine
                 {
                     // The message is cut to 1,500 characters and joined into one line with " | ".
                     var Message = Entry.Message.Length > 1500 ? Entry.Message.Substring(0, 1500) + "…" : Entry.Message;
-                    cq.Error("OlayGünlüğü [" + Entry.Source + "] " + Message.ReplaceLineEndings(" | "));
+                    Log_.Error("OlayGünlüğü [" + Entry.Source + "] " + Message.ReplaceLineEndings(" | "));
                 }
             }
         }
         catch (Exception E)
         {
-            cq.Error("Olay günlüğü okunamadı", E);
+            Log_.Error("Olay günlüğü okunamadı", E);
         }
     }
 
@@ -766,9 +766,9 @@ public sealed class RealSetupEngine : ISetupEngine
     {
         try
         {
-            cr.Delete(MonitorServiceName);
+            Services_.Delete(MonitorServiceName);
             Driver.Unregister();
-            cr.Delete(WorkerServiceName);
+            Services_.Delete(WorkerServiceName);
             UninstallRegistry.Remove();
             File.Delete(Paths.SettingsFile);
             if (!DeleteFiles)
@@ -781,7 +781,7 @@ public sealed class RealSetupEngine : ISetupEngine
         }
         catch (Exception E)
         {
-            cq.Error("Temizlik tamamlanamadı", E);
+            Log_.Error("Temizlik tamamlanamadı", E);
         }
     }
 
@@ -797,7 +797,7 @@ public sealed class RealSetupEngine : ISetupEngine
             }
             catch (IOException E)
             {
-                cq.Error("Setup kopyası silinemedi", E);
+                Log_.Error("Setup kopyası silinemedi", E);
             }
         }
     }
@@ -807,14 +807,14 @@ public sealed class RealSetupEngine : ISetupEngine
         if (File.Exists(Paths.AppConfig))
         {
             File.Copy(Paths.AppConfig, Paths.KeptConfig, true);
-            cq.Info("config.lanvonex korundu: " + Paths.KeptConfig);
+            Log_.Info("config.lanvonex korundu: " + Paths.KeptConfig);
         }
 
         if (Directory.Exists(Paths.AppKeys))
         {
             DeleteDirectory(Paths.KeptKeys);
             CopyDirectory(Paths.AppKeys, Paths.KeptKeys);
-            cq.Info("keys korundu: " + Paths.KeptKeys);
+            Log_.Info("keys korundu: " + Paths.KeptKeys);
         }
     }
 
@@ -826,13 +826,13 @@ public sealed class RealSetupEngine : ISetupEngine
         {
             File.Copy(Paths.KeptConfig, Paths.AppConfig);
             File.Delete(Paths.KeptConfig);
-            cq.Info("Korunan config.lanvonex geri kondu — web sihirbazı atlanır, önceki kurulumdan devam.");
+            Log_.Info("Korunan config.lanvonex geri kondu — web sihirbazı atlanır, önceki kurulumdan devam.");
         }
 
         if (Directory.Exists(Paths.KeptKeys) && !Directory.Exists(Paths.AppKeys))
         {
             MoveDirectory(Paths.KeptKeys, Paths.AppKeys);
-            cq.Info("Korunan keys geri kondu.");
+            Log_.Info("Korunan keys geri kondu.");
         }
     }
 
@@ -848,7 +848,7 @@ public sealed class RealSetupEngine : ISetupEngine
         // at the running exe.
         if (File.Exists(Path.ChangeExtension(Current, ".dll")))
         {
-            cq.Info("Geliştirici build'i (single-file değil): Setup kopyalanmadı, servis/kaldırma çalışan exe'yi gösterir — " + Current);
+            Log_.Info("Geliştirici build'i (single-file değil): Setup kopyalanmadı, servis/kaldırma çalışan exe'yi gösterir — " + Current);
             return Current;
         }
 
@@ -862,7 +862,7 @@ public sealed class RealSetupEngine : ISetupEngine
             }
             catch (IOException E)
             {
-                cq.Error("Setup kopyası yazılamadı (kaldırma için elle çalıştırılır)", E);
+                Log_.Error("Setup kopyası yazılamadı (kaldırma için elle çalıştırılır)", E);
                 return Current;
             }
         }
@@ -874,10 +874,10 @@ public sealed class RealSetupEngine : ISetupEngine
     {
         if (Config.Mode == HostingMode.WindowsService)
         {
-            return new WindowsServiceDriver(cr);
+            return new WindowsServiceDriver(Services_);
         }
 
-        return new IisDriver(Paths, Config, Iis_, Features_, Bundle_, Certificates_, cs, cq);
+        return new IisDriver(Paths, Config, Iis_, Features_, Bundle_, Certificates_, Runner_, Log_);
     }
 
     private async Task InstallPrerequisitesAsync(Hosting.IHostingDriver Driver, string Zip, IProgress<SetupStepProgress>? Progress)
@@ -900,7 +900,7 @@ public sealed class RealSetupEngine : ISetupEngine
                 : await Task.Run(() => Bundle_.Install(Zip, Detail));
         if (RestartNeeded)
         {
-            cq.Info("Önkoşul kurulumu yeniden başlatma istiyor; kurulum devam eder, makine uygun zamanda yeniden başlatılmalı.");
+            Log_.Info("Önkoşul kurulumu yeniden başlatma istiyor; kurulum devam eder, makine uygun zamanda yeniden başlatılmalı.");
         }
 
         Report(Progress, "prereq", "Önkoşullar kuruldu", StepState.Done, RestartNeeded ? "yeniden başlatma önerilir" : null, Cancellable: false);
@@ -909,20 +909,20 @@ public sealed class RealSetupEngine : ISetupEngine
     internal static string Address(SetupConfig Args)
         => (string.IsNullOrEmpty(Args.PfxPath) && !Args.IisHttps ? "http" : "https") + $"://localhost:{Args.Port}";
 
-    private void StartWorker() => cr.Start(WorkerServiceName);
+    private void StartWorker() => Services_.Start(WorkerServiceName);
 
     private void TryStartMonitor()
     {
         try
         {
-            if (cr.Exists(MonitorServiceName))
+            if (Services_.Exists(MonitorServiceName))
             {
-                cr.Start(MonitorServiceName);
+                Services_.Start(MonitorServiceName);
             }
         }
         catch (Exception E)
         {
-            cq.Error("LanvonexMonitor başlatılamadı", E);
+            Log_.Error("LanvonexMonitor başlatılamadı", E);
         }
     }
 
@@ -936,7 +936,7 @@ public sealed class RealSetupEngine : ISetupEngine
         }
         catch (Exception E)
         {
-            cq.Error("Servisler yeniden başlatılamadı", E);
+            Log_.Error("Servisler yeniden başlatılamadı", E);
         }
     }
 
@@ -945,11 +945,11 @@ public sealed class RealSetupEngine : ISetupEngine
         try
         {
             Driver.Stop();
-            cr.Stop(WorkerServiceName);
+            Services_.Stop(WorkerServiceName);
         }
         catch (Exception E)
         {
-            cq.Error("Servisler durdurulamadı", E);
+            Log_.Error("Servisler durdurulamadı", E);
         }
     }
 

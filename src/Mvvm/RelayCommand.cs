@@ -4,9 +4,9 @@ namespace Lanvonex.Setup.Mvvm;
 
 // WPF command that wraps a delegate to execute and an optional delegate that decides whether it
 // can execute. Re-evaluation of CanExecute is tied to the CommandManager's requery cycle.
-public sealed class RelayCommand(System.Action Execute__, System.Func<bool>? CanExecute__ = null) : ICommand {
-    private readonly System.Action _execute = Execute__;
-    private readonly System.Func<bool>? _canExecute = CanExecute__;
+public sealed class RelayCommand(System.Action Execute, System.Func<bool>? CanExecute = null) : ICommand {
+    private readonly System.Action _execute = Execute;
+    private readonly System.Func<bool>? _canExecute = CanExecute;
 
     /// <summary>
     /// Handlers go on the global RequerySuggested event, so CanExecute is re-queried on WPF's input

@@ -11,7 +11,7 @@ public abstract class PageViewModel : ObservableObject
     private IReadOnlyList<WizardButton> Buttons_ = [];
     private string? FooterNote_;
 
-    protected PageViewModel(WizardViewModel Wizard__) => Wizard = Wizard__;
+    protected PageViewModel(WizardViewModel Wizard) => this.Wizard = Wizard;
 
     protected WizardViewModel Wizard { get; }
 

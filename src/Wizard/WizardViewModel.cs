@@ -28,9 +28,9 @@ public sealed class WizardViewModel : ObservableObject
     private PageViewModel? Current_;
     private double WindowHeight_ = 480;
 
-    public WizardViewModel(ISetupEngine Engine__)
+    public WizardViewModel(ISetupEngine Engine)
     {
-        Engine_ = Engine__;
+        Engine_ = Engine;
         Version_ = typeof(WizardViewModel).Assembly.GetName().Version?.ToString(3) ?? "";
         // A null page counts as closable; only a page reporting CanClose false disables Close.
         CloseCommand = new RelayCommand(Close, () => Current?.CanClose != false);

@@ -11,7 +11,7 @@ public sealed class CertificateStore
     private readonly ProcessRunner Runner;
     private readonly SetupLog Log;
 
-    public CertificateStore(ProcessRunner Runner__, SetupLog Log__) { Runner = Runner__; Log = Log__; }
+    public CertificateStore(ProcessRunner Runner, SetupLog Log) { this.Runner = Runner; this.Log = Log; }
 
     /// <summary>PFX'i yerel makine deposuna alır (zaten varsa atlar); parmak izini döndürür.</summary>
     public string Import(string PfxPath, string Password)

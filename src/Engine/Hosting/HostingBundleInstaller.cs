@@ -11,7 +11,7 @@ public sealed class HostingBundleInstaller
     private readonly ProcessRunner Runner;
     private readonly SetupLog Log;
 
-    public HostingBundleInstaller(ProcessRunner Runner__, SetupLog Log__) { Runner = Runner__; Log = Log__; }
+    public HostingBundleInstaller(ProcessRunner Runner, SetupLog Log) { this.Runner = Runner; this.Log = Log; }
 
     /// <summary>Hedef .NET major sürümü (çalışan runtime'ınki).</summary>
     public static int RequiredMajor => Environment.Version.Major;

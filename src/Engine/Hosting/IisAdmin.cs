@@ -12,7 +12,7 @@ public sealed class IisAdmin
     private static readonly string AppCmd = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "inetsrv", "appcmd.exe");
     private readonly ProcessRunner Runner;
 
-    public IisAdmin(ProcessRunner Runner__) => Runner = Runner__;
+    public IisAdmin(ProcessRunner Runner) => this.Runner = Runner;
 
     /// <summary>IIS kurulu mu (appcmd var mı).</summary>
     public static bool IsAvailable => File.Exists(AppCmd);

@@ -19,8 +19,8 @@ public sealed class IisDriver : IHostingDriver
 
     private const string AppOfflineFile = "app_offline.htm";
 
-    public IisDriver(SetupPaths Paths__, SetupConfig Config__, IisAdmin Iis__, WindowsFeatures Features__, HostingBundleInstaller Bundle__, CertificateStore Certificates__, ProcessRunner Runner__, SetupLog Log__)
-    { Paths = Paths__; Config = Config__; Iis = Iis__; Features = Features__; Bundle = Bundle__; Certs = Certificates__; Runner = Runner__; Log = Log__; }
+    public IisDriver(SetupPaths Paths, SetupConfig Config, IisAdmin Iis, WindowsFeatures Features, HostingBundleInstaller Bundle, CertificateStore Certificates, ProcessRunner Runner, SetupLog Log)
+    { this.Paths = Paths; this.Config = Config; this.Iis = Iis; this.Features = Features; this.Bundle = Bundle; Certs = Certificates; this.Runner = Runner; this.Log = Log; }
 
     private string Site => Config.IisSiteName;
     private string Pool => Config.IisAppPoolName;

@@ -11,7 +11,7 @@ public sealed class WindowsFeatures
     private static readonly string Dism = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "dism.exe");
     private readonly ProcessRunner Runner;
 
-    public WindowsFeatures(ProcessRunner Runner__) => Runner = Runner__;
+    public WindowsFeatures(ProcessRunner Runner) => this.Runner = Runner;
 
     /// <summary>Bir özellik etkin mi.</summary>
     public bool IsEnabled(string Feature)

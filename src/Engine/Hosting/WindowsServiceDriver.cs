@@ -12,7 +12,7 @@ public sealed class WindowsServiceDriver : IHostingDriver
 
     public const string ServiceName = "LanvonexServer";
 
-    public WindowsServiceDriver(ServiceControl Services__) { Services = Services__; }
+    public WindowsServiceDriver(ServiceControl Services) { this.Services = Services; }
 
     public HostingMode Mode => HostingMode.WindowsService;
 

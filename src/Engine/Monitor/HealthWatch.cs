@@ -17,9 +17,9 @@ public sealed class HealthWatch
     private int Failures_;
     private DateTime QuietUntil_;
 
-    public HealthWatch(MonitorSettings Settings__)
+    public HealthWatch(MonitorSettings Settings)
     {
-        Settings_ = Settings__;
+        Settings_ = Settings;
         Restarts_ = new Queue<DateTime>();
         QuietUntil_ = DateTime.MinValue;
     }

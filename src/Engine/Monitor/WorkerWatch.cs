@@ -8,9 +8,9 @@ public sealed class WorkerWatch
     private readonly Queue<DateTime> Restarts_;
     private DateTime QuietUntil_;
 
-    public WorkerWatch(MonitorSettings Settings__)
+    public WorkerWatch(MonitorSettings Settings)
     {
-        Settings_ = Settings__;
+        Settings_ = Settings;
         Restarts_ = new Queue<DateTime>();
         QuietUntil_ = DateTime.MinValue;
     }

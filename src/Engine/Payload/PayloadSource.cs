@@ -59,10 +59,10 @@ public sealed class OnlinePayloadSource : IPayloadSource
     private readonly HttpClient Http_;
     private readonly SetupLog Log_;
 
-    public OnlinePayloadSource(SetupLog Log__, Uri? BaseAddress__ = null)
+    public OnlinePayloadSource(SetupLog Log, Uri? BaseAddress = null)
     {
-        Log_ = Log__;
-        Http_ = new HttpClient { BaseAddress = BaseAddress__ ?? DefaultBase, Timeout = TimeSpan.FromMinutes(30) };
+        Log_ = Log;
+        Http_ = new HttpClient { BaseAddress = BaseAddress ?? DefaultBase, Timeout = TimeSpan.FromMinutes(30) };
     }
 
     /// <summary>Sürüm bilgisi 10 sn zaman aşımıyla alınır; ulaşılamazsa null döner.</summary>
@@ -114,10 +114,9 @@ public sealed class OnlinePayloadSource : IPayloadSource
     /// <summary>Paketi geçici dizine indirir, ilerlemeyi bildirir ve sha256 ile denetler.</summary>
     public async Task<string> FetchAsync(PayloadManifest Manifest, string Code, IProgress<(long Received, long Total)> Progress, CancellationToken Cancellation)
     {
-        var Tmp_Dir__ = Path.GetTempPath();
-        var Base_Dir__ = Path.GetFullPath(Path.Combine(Tmp_Dir__, "TormeRia"));
-        var Target = Path.GetFullPath(Path.Combine(Base_Dir__, Manifest.FileName));
-        if (!Target.StartsWith(Base_Dir__ + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        var BaseDir = Path.GetFullPath(Path.Combine(Path.GetTempPath(), "TormeRia"));
+        var Target = Path.GetFullPath(Path.Combine(BaseDir, Manifest.FileName));
+        if (!Target.StartsWith(BaseDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException("Paket dosya adı geçersiz.");
         }

@@ -173,10 +173,10 @@ public sealed class ProgressStepItem : ObservableObject
     private bool Indeterminate_;
     private string? LongNote_;
 
-    public ProgressStepItem(string StepId_, string Title_)
+    public ProgressStepItem(string StepId, string Title)
     {
-        this.StepId_ = StepId_;
-        this.Title_ = Title_;
+        StepId_ = StepId;
+        Title_ = Title;
     }
 
     public string StepId => StepId_;
