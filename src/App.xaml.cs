@@ -12,7 +12,7 @@ namespace Lanvonex.Setup;
 public partial class App : Application
 {
     [DllImport("kernel32.dll")]
-    private static extern bool AttachConsole(int Args);
+    private static extern bool AttachConsole(int ProcessId);
 
     protected override void OnExit(ExitEventArgs Args)
     {

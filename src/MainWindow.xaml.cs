@@ -5,17 +5,17 @@ namespace Lanvonex.Setup;
 
 public partial class MainWindow : Window
 {
-    public MainWindow(WizardViewModel Args)
+    public MainWindow(WizardViewModel Model)
     {
         InitializeComponent();
-        DataContext = Args;
+        DataContext = Model;
 
-        Args.PropertyChanged += (_, E) =>
+        Model.PropertyChanged += (_, E) =>
         {
             if (E.PropertyName == nameof(WizardViewModel.WindowHeight))
             {
                 // The window height follows the view model.
-                Height = Args.WindowHeight;
+                Height = Model.WindowHeight;
             }
         };
 
@@ -23,7 +23,7 @@ public partial class MainWindow : Window
         {
             // Closing is blocked while the current page forbids it. With no current page, closing
             // is allowed.
-            E.Cancel = !(Args.Current?.CanClose ?? true);
+            E.Cancel = !(Model.Current?.CanClose ?? true);
         };
     }
 }

@@ -19,7 +19,7 @@ public sealed class FakeSetupEngine(string Scenario) : ISetupEngine
 
     private Version InstalledVersion => Scenario == "guncel" ? PackageVersion : OlderVersion;
 
-    public Task<SetupInspection> InspectAsync(CancellationToken Args)
+    public Task<SetupInspection> InspectAsync(CancellationToken Cancellation)
     {
         var Installed = new InstalledState(InstalledVersion, HostingMode.WindowsService, SetupPaths.DefaultRoot,
             DateTimeOffset.Now.AddDays(-30), ServerRunning: true);
@@ -38,7 +38,7 @@ public sealed class FakeSetupEngine(string Scenario) : ISetupEngine
     /// <summary>Port 80 is reported taken, as by IIS's default site.</summary>
     public Task<bool> IsPortFreeAsync(int Port, CancellationToken Cancellation) => Task.FromResult(Port != 80);
 
-    public Task<IReadOnlyList<IisPrerequisite>> CheckIisPrerequisitesAsync(CancellationToken Args)
+    public Task<IReadOnlyList<IisPrerequisite>> CheckIisPrerequisitesAsync(CancellationToken Cancellation)
         => Task.FromResult<IReadOnlyList<IisPrerequisite>>(
         [
             new("IIS", true, "kurulu"),
@@ -46,8 +46,8 @@ public sealed class FakeSetupEngine(string Scenario) : ISetupEngine
             new(HostingBundleInstaller.BundleName, false, "kurulacak · 1-2 dk"),
         ]);
 
-    public IReadOnlyList<SetupStepDefinition> DescribeSteps(SetupPlan Args)
-        => RealSetupEngine.DescribeSteps(Args.Action, Args.Settings?.Mode ?? HostingMode.WindowsService);
+    public IReadOnlyList<SetupStepDefinition> DescribeSteps(SetupPlan Plan)
+        => RealSetupEngine.DescribeSteps(Plan.Action, Plan.Settings?.Mode ?? HostingMode.WindowsService);
 
     public async Task<SetupResult> RunAsync(SetupPlan Plan, IProgress<SetupStepProgress> Progress, CancellationToken Cancellation)
     {

@@ -9,15 +9,15 @@ public interface ISetupEngine
     /// Reports package reachability, the required action, package version and whether the stored
     /// code is still valid.
     /// </summary>
-    Task<SetupInspection> InspectAsync(CancellationToken Args);
+    Task<SetupInspection> InspectAsync(CancellationToken Cancellation);
 
     Task<CodeCheck> ValidateCodeAsync(string Code, CancellationToken Cancellation);
 
     Task<bool> IsPortFreeAsync(int Port, CancellationToken Cancellation);
 
-    Task<IReadOnlyList<IisPrerequisite>> CheckIisPrerequisitesAsync(CancellationToken Args);
+    Task<IReadOnlyList<IisPrerequisite>> CheckIisPrerequisitesAsync(CancellationToken Cancellation);
 
-    IReadOnlyList<SetupStepDefinition> DescribeSteps(SetupPlan Args);
+    IReadOnlyList<SetupStepDefinition> DescribeSteps(SetupPlan Plan);
 
     /// <summary>
     /// The Settings of Plan are only filled for Install.

@@ -51,7 +51,7 @@ public sealed class RealSetupEngine : ISetupEngine
         SetupExe_ = SetupPaths.Default.SetupExe;
     }
 
-    public async Task<SetupInspection> InspectAsync(CancellationToken Args)
+    public async Task<SetupInspection> InspectAsync(CancellationToken Cancellation)
     {
         // InspectAsync must run before RunAsync or UninstallAsync, because it fills Config_,
         // Paths_, Manifest_ and Adopted_, which those methods read.
@@ -62,7 +62,7 @@ public sealed class RealSetupEngine : ISetupEngine
             Paths_ = new SetupPaths(Config_.Folder);
         }
         var Installed = ReadInstalled();
-        Manifest_ = await Payload_.GetManifestAsync(Args);
+        Manifest_ = await Payload_.GetManifestAsync(Cancellation);
         var Version = Manifest_?.Version ?? typeof(RealSetupEngine).Assembly.GetName().Version ?? new(0, 0, 0);
         var Valid = true;
         var Code = Config_?.InstallationCode;
@@ -70,7 +70,7 @@ public sealed class RealSetupEngine : ISetupEngine
         {
             // The stored code is checked only when something is installed and the manifest was
             // reached; otherwise Valid stays true. A missing stored code counts as invalid.
-            Valid = Code != null && (await Payload_.ValidateCodeAsync(Code, Args)).Valid;
+            Valid = Code != null && (await Payload_.ValidateCodeAsync(Code, Cancellation)).Valid;
         }
         Log_.Info($"İnceleme: kurulu={Installed?.Version.ToString(3) ?? "yok"} kip={Installed?.Mode.ToString() ?? "-"} paket={Version.ToString(3)} erişim={Manifest_ != null} kod={Valid}");
         return new SetupInspection(Version, Installed, Manifest_ != null, Valid, Code);
@@ -229,10 +229,10 @@ public sealed class RealSetupEngine : ISetupEngine
         }
     }
 
-    public Task<IReadOnlyList<IisPrerequisite>> CheckIisPrerequisitesAsync(CancellationToken Args)
-            => Driver(Paths_, new SetupConfig { Mode = HostingMode.Iis }).CheckPrerequisitesAsync(Args);
+    public Task<IReadOnlyList<IisPrerequisite>> CheckIisPrerequisitesAsync(CancellationToken Cancellation)
+            => Driver(Paths_, new SetupConfig { Mode = HostingMode.Iis }).CheckPrerequisitesAsync(Cancellation);
 
-    public IReadOnlyList<SetupStepDefinition> DescribeSteps(SetupPlan Args) => DescribeSteps(Args.Action, Args.Settings?.Mode ?? Config_?.Mode);
+    public IReadOnlyList<SetupStepDefinition> DescribeSteps(SetupPlan Plan) => DescribeSteps(Plan.Action, Plan.Settings?.Mode ?? Config_?.Mode);
 
     /// <summary>The step list for an action and hosting mode; the demo engine lists the same.</summary>
     internal static IReadOnlyList<SetupStepDefinition> DescribeSteps(SetupAction Action, HostingMode? Mode)
@@ -279,18 +279,18 @@ public sealed class RealSetupEngine : ISetupEngine
 
     private async Task<SetupResult> InstallAsync(SetupPlan Plan, IProgress<SetupStepProgress>? Progress, CancellationToken Cancellation)
     {
-        var Args = Plan.Settings ?? throw new InvalidOperationException("İlk kurulum ayarsız çağrıldı.");
-        var Paths = new SetupPaths(Args.Folder);
+        var Settings = Plan.Settings ?? throw new InvalidOperationException("İlk kurulum ayarsız çağrıldı.");
+        var Paths = new SetupPaths(Settings.Folder);
         var Config = new SetupConfig
         {
-            Version = Plan.TargetVersion.ToString(3), Mode = Args.Mode, Folder = Paths.Root, Port = Args.Port,
-            PfxPath = Args.PfxPath, PfxPassword = Args.PfxPassword, InstallationCode = Args.InstallationCode,
+            Version = Plan.TargetVersion.ToString(3), Mode = Settings.Mode, Folder = Paths.Root, Port = Settings.Port,
+            PfxPath = Settings.PfxPath, PfxPassword = Settings.PfxPassword, InstallationCode = Settings.InstallationCode,
             LastUpdated = DateTimeOffset.Now,
         };
         var Driver = this.Driver(Paths, Config);
         // The download sits outside the try, so a cancel there reaches RunAsync, which answers
         // Cancelled with nothing on disk to clean up.
-        var Zip = await DownloadAsync(Plan, Args.InstallationCode, Progress, Cancellation);
+        var Zip = await DownloadAsync(Plan, Settings.InstallationCode, Progress, Cancellation);
         try
         {
             await InstallPrerequisitesAsync(Driver, Zip, Progress);
@@ -906,8 +906,8 @@ public sealed class RealSetupEngine : ISetupEngine
         Report(Progress, "prereq", "Önkoşullar kuruldu", StepState.Done, RestartNeeded ? "yeniden başlatma önerilir" : null, Cancellable: false);
     }
 
-    internal static string Address(SetupConfig Args)
-        => (string.IsNullOrEmpty(Args.PfxPath) && !Args.IisHttps ? "http" : "https") + $"://localhost:{Args.Port}";
+    internal static string Address(SetupConfig Config)
+        => (string.IsNullOrEmpty(Config.PfxPath) && !Config.IisHttps ? "http" : "https") + $"://localhost:{Config.Port}";
 
     private void StartWorker() => Services_.Start(WorkerServiceName);
 
@@ -987,11 +987,11 @@ public sealed class RealSetupEngine : ISetupEngine
         }
     }
 
-    private static void DeleteDirectory(string Args)
+    private static void DeleteDirectory(string Folder)
     {
-        if (Directory.Exists(Args))
+        if (Directory.Exists(Folder))
         {
-            Directory.Delete(Args, true);
+            Directory.Delete(Folder, true);
         }
     }
 

@@ -82,23 +82,23 @@ namespace Lanvonex.Setup.Engine
         /// dizili (<see cref="Microsoft.Win32.RegistryValueKind.MultiString"/>) ve
         /// <c>HKLM\SYSTEM\CurrentControlSet\Services\<i>isim</i></c> altındadır. Boş sözlük değeri siler.
         /// </summary>
-        public void SetEnvironment(string Name, IReadOnlyDictionary<string, string> Args)
+        public void SetEnvironment(string Name, IReadOnlyDictionary<string, string> Variables)
         {
             // Needs write access to HKLM, so this throws unless the process runs elevated; a
             // missing key means the service was not created yet.
             using var Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                 $"SYSTEM\\CurrentControlSet\\Services\\{Name}", writable: true)
                     ?? throw new InvalidOperationException($"Servis kayıt anahtarı bulunamadı: {Name}");
-            if (Args.Count == 0)
+            if (Variables.Count == 0)
             {
                 Key.DeleteValue("Environment", throwOnMissingValue: false);
                 return;
             }
             // Each entry becomes one "KEY=value" string of the multi-string value; keys must not
             // contain "=".
-            Key.SetValue("Environment", Args.Select(X => $"{X.Key}={X.Value}").ToArray(),
+            Key.SetValue("Environment", Variables.Select(X => $"{X.Key}={X.Value}").ToArray(),
                 Microsoft.Win32.RegistryValueKind.MultiString);
-            Log_.Info($"{Name} ortam değişkenleri yazıldı: {string.Join(", ", Args.Keys)}");
+            Log_.Info($"{Name} ortam değişkenleri yazıldı: {string.Join(", ", Variables.Keys)}");
         }
 
         public void Start(string Name)
@@ -160,16 +160,16 @@ namespace Lanvonex.Setup.Engine
             }
         }
 
-        private static string? NoQuotes(string? Args) => Args?.Replace("\"", "");
+        private static string? NoQuotes(string? Text) => Text?.Replace("\"", "");
 
-        private void Run(string Args, bool Throw = true)
+        private void Run(string Arguments, bool Throw = true)
         {
-            var Result = Runner_.Run("sc.exe", Args);
+            var Result = Runner_.Run("sc.exe", Arguments);
             if (!Result.Ok && Throw)
             {
                 // Only the sc verb is put in the message, such as "create", with the exit code and
                 // output.
-                throw new InvalidOperationException($"sc {Args.Split(' ')[0]} başarısız ({Result.ExitCode}): {Result.Output}");
+                throw new InvalidOperationException($"sc {Arguments.Split(' ')[0]} başarısız ({Result.ExitCode}): {Result.Output}");
             }
         }
     }

@@ -79,37 +79,37 @@ namespace Lanvonex.Setup.Engine
         /// <summary>
         /// Returns null when the file is absent; invalid JSON throws.
         /// </summary>
-        public static SetupConfig? Load(SetupPaths Args)
-            => File.Exists(Args.SettingsFile)
-                ? JsonSerializer.Deserialize<SetupConfig>(File.ReadAllText(Args.SettingsFile), Json)
+        public static SetupConfig? Load(SetupPaths Paths)
+            => File.Exists(Paths.SettingsFile)
+                ? JsonSerializer.Deserialize<SetupConfig>(File.ReadAllText(Paths.SettingsFile), Json)
                 : null;
 
-        public void Save(SetupPaths Args)
+        public void Save(SetupPaths Paths)
         {
             // The settings folder may not exist yet on a first install.
-            Directory.CreateDirectory(Args.Root);
-            File.WriteAllText(Args.SettingsFile, JsonSerializer.Serialize(this, Json));
+            Directory.CreateDirectory(Paths.Root);
+            File.WriteAllText(Paths.SettingsFile, JsonSerializer.Serialize(this, Json));
             // Readers look under DefaultRoot and follow Folder from there, so a record kept in
             // another root is written there as well.
-            if (Args.Root != SetupPaths.DefaultRoot) Save(SetupPaths.Default);
+            if (Paths.Root != SetupPaths.DefaultRoot) Save(SetupPaths.Default);
         }
 
         /// <summary>
         /// Empty and null are both stored as null, so an empty password reads back as null.
         /// </summary>
-        private static string? Protect(string? Args) => string.IsNullOrEmpty(Args)
-            ? null : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Args), Entropy, DataProtectionScope.CurrentUser));
+        private static string? Protect(string? Value) => string.IsNullOrEmpty(Value)
+            ? null : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Value), Entropy, DataProtectionScope.CurrentUser));
 
-        private static string? Unprotect(string? Args)
+        private static string? Unprotect(string? Value)
         {
-            if (string.IsNullOrEmpty(Args))
+            if (string.IsNullOrEmpty(Value))
             {
                 return null;
             }
             try
             {
                 // Invalid Base64 throws FormatException, which is not caught here.
-                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(Args), Entropy, DataProtectionScope.CurrentUser));
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(Value), Entropy, DataProtectionScope.CurrentUser));
             }
             catch (CryptographicException)
             {

@@ -34,9 +34,9 @@ namespace Lanvonex.Setup.Engine
 
         public string Path { get; private set; }
 
-        public void Info(string Args) => Write("", Args);
+        public void Info(string Message) => Write("", Message);
 
-        public void Error(string Args) => Write("HATA: ", Args);
+        public void Error(string Message) => Write("HATA: ", Message);
 
         public void Error(string Message, Exception Exception)
             => Write("HATA: ", $"{Message} — {Exception.GetType().Name}: {Exception.Message}");

@@ -20,9 +20,9 @@ public sealed class RelayCommand(System.Action Execute, System.Func<bool>? CanEx
     /// <summary>
     /// With no predicate, the command is always enabled.
     /// </summary>
-    public bool CanExecute(object? Args) => _canExecute?.Invoke() ?? true;
+    public bool CanExecute(object? Parameter) => _canExecute?.Invoke() ?? true;
 
-    public void Execute(object? Args) => _execute();
+    public void Execute(object? Parameter) => _execute();
 
     /// <summary>
     /// Call this after state changes outside user input so bound buttons update their enabled

@@ -103,22 +103,22 @@ public sealed class WizardViewModel : ObservableObject
         return ShowAsync(new SettingsViewModel(this));
     }
 
-    public Task StartInstallAsync(InstallSettings Args)
+    public Task StartInstallAsync(InstallSettings Settings)
     {
-        Settings = Args;
+        this.Settings = Settings;
         // Settings is stored before the run starts so later pages can read it.
-        return StartRunAsync(new SetupPlan(SetupAction.Install, Inspection.PackageVersion, Args));
+        return StartRunAsync(new SetupPlan(SetupAction.Install, Inspection.PackageVersion, Settings));
     }
 
-    public Task StartUpdateAsync(SetupAction Args)
-        => StartRunAsync(new SetupPlan(Args, Inspection.PackageVersion, null));
+    public Task StartUpdateAsync(SetupAction Action)
+        => StartRunAsync(new SetupPlan(Action, Inspection.PackageVersion, null));
 
-    public Task RetryAsync(SetupPlan Args) => StartRunAsync(Args);
+    public Task RetryAsync(SetupPlan Plan) => StartRunAsync(Plan);
 
-    private Task StartRunAsync(SetupPlan Args)
+    private Task StartRunAsync(SetupPlan Plan)
     {
-        SetSteps(Args.Action, Args.Action == SetupAction.Install ? "Kurulum" : "Güncelleme");
-        return ShowAsync(new ProgressViewModel(this, Args));
+        SetSteps(Plan.Action, Plan.Action == SetupAction.Install ? "Kurulum" : "Güncelleme");
+        return ShowAsync(new ProgressViewModel(this, Plan));
     }
 
     public Task ShowResultAsync(SetupPlan Plan, SetupResult Result)
@@ -135,12 +135,12 @@ public sealed class WizardViewModel : ObservableObject
 
     public void Close() => System.Windows.Application.Current.Shutdown();
 
-    private async Task ShowAsync(PageViewModel Args)
+    private async Task ShowAsync(PageViewModel Page)
     {
-        Current = Args;
+        Current = Page;
         // Current is set before EnterAsync so the view appears while the page loads; commands are
         // refreshed afterwards because EnterAsync may change their state.
-        await Args.EnterAsync();
+        await Page.EnterAsync();
         RelayCommand.Refresh();
     }
 

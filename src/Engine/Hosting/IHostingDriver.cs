@@ -7,7 +7,7 @@ public interface IHostingDriver
     /// </summary>
     HostingMode Mode { get; }
 
-    Task<IReadOnlyList<IisPrerequisite>> CheckPrerequisitesAsync(CancellationToken Args);
+    Task<IReadOnlyList<IisPrerequisite>> CheckPrerequisitesAsync(CancellationToken Cancellation);
     Task<bool> InstallPrerequisitesAsync(string PackageZip, IProgress<string> Progress, CancellationToken Cancellation);
 
     /// <summary>

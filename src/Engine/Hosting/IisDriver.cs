@@ -28,7 +28,7 @@ public sealed class IisDriver : IHostingDriver
 
     public HostingMode Mode => HostingMode.Iis;
 
-    public Task<IReadOnlyList<IisPrerequisite>> CheckPrerequisitesAsync(CancellationToken Args) => Task.Run<IReadOnlyList<IisPrerequisite>>(() =>
+    public Task<IReadOnlyList<IisPrerequisite>> CheckPrerequisitesAsync(CancellationToken Cancellation) => Task.Run<IReadOnlyList<IisPrerequisite>>(() =>
     {
         var iis = IisAdmin.IsAvailable;
         // Without IIS the WebSocket feature is reported missing, without asking DISM.
@@ -41,7 +41,7 @@ public sealed class IisDriver : IHostingDriver
             new IisPrerequisite("WebSocket Protocol", ws, ws ? "kurulu" : "kurulacak"),
             new IisPrerequisite(HostingBundleInstaller.BundleName, ancm, ancm ? "kurulu" : "kurulacak · 1-2 dk"),
         ];
-    }, Args);
+    }, Cancellation);
 
     public Task<bool> InstallPrerequisitesAsync(string PackageZip, IProgress<string>? Progress, CancellationToken Cancellation) => Task.Run(() =>
     {

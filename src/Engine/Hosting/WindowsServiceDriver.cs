@@ -19,7 +19,7 @@ public sealed class WindowsServiceDriver : IHostingDriver
     /// <summary>
     /// No prerequisites: Kestrel runs inside the app, so IIS and the hosting bundle are not needed.
     /// </summary>
-    public Task<IReadOnlyList<IisPrerequisite>> CheckPrerequisitesAsync(CancellationToken Args) => Task.FromResult<IReadOnlyList<IisPrerequisite>>([]);
+    public Task<IReadOnlyList<IisPrerequisite>> CheckPrerequisitesAsync(CancellationToken Cancellation) => Task.FromResult<IReadOnlyList<IisPrerequisite>>([]);
 
     public Task<bool> InstallPrerequisitesAsync(string PackageZip, IProgress<string>? Progress, CancellationToken Cancellation) => Task.FromResult(false);
 

@@ -20,13 +20,13 @@ public sealed class MonitorLog
     // Ay başına yeni dosya: ad her kayıtta o anın ayından kurulur.
     private string Path_ => System.IO.Path.Combine(Dir_, $"monitor-{DateTime.Now:yyyy-MM}.log");
 
-    public void Info(string Args) => Write("", Args, null);
+    public void Info(string Message) => Write("", Message, null);
 
     public void Error(string Message, Exception? Exception = null) =>
         Write("HATA: ", Exception is null ? Message : $"{Message} — {Exception.GetType().Name}: {Exception.Message}", EventLogEntryType.Error);
 
     /// <summary>Yalnız müdahale anları olay günlüğüne de düşer.</summary>
-    public void Intervention(string Args) => Write("MÜDAHALE: ", Args, EventLogEntryType.Warning);
+    public void Intervention(string Message) => Write("MÜDAHALE: ", Message, EventLogEntryType.Warning);
 
     /// <summary>Olay kaynağını oluşturur; yetki yoksa sessizce geçer.</summary>
     public static void EnsureEventSource()

@@ -2,7 +2,7 @@ namespace Lanvonex.Setup.Engine.Payload;
 
 public interface IPayloadSource
 {
-    Task<PayloadManifest?> GetManifestAsync(CancellationToken Args);
+    Task<PayloadManifest?> GetManifestAsync(CancellationToken Cancellation);
 
     Task<CodeCheck> ValidateCodeAsync(string Code, CancellationToken Cancellation);
 

@@ -24,11 +24,11 @@ internal static class PayloadCommon
     public static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>Yalnız biçim denetimi: 20 karakter, "LANVONEX-" öneki, 15. karakter '-'.</summary>
-    public static bool LooksLikeCode(string Args)
-        => Args.Length == 20 && Args.StartsWith("LANVONEX-", StringComparison.OrdinalIgnoreCase) && Args[14] == '-';
+    public static bool LooksLikeCode(string Code)
+        => Code.Length == 20 && Code.StartsWith("LANVONEX-", StringComparison.OrdinalIgnoreCase) && Code[14] == '-';
 
-    public static CodeCheck FormatOnly(string Args)
-        => LooksLikeCode(Args)
+    public static CodeCheck FormatOnly(string Code)
+        => LooksLikeCode(Code)
             ? new CodeCheck(true)
             : new CodeCheck(false, "Kod LANVONEX-XXXXX-XXXXX biçiminde olmalı.");
 
@@ -66,11 +66,11 @@ public sealed class OnlinePayloadSource : IPayloadSource
     }
 
     /// <summary>Sürüm bilgisi 10 sn zaman aşımıyla alınır; ulaşılamazsa null döner.</summary>
-    public async Task<PayloadManifest?> GetManifestAsync(CancellationToken Args)
+    public async Task<PayloadManifest?> GetManifestAsync(CancellationToken Cancellation)
     {
         try
         {
-            using var Short = CancellationTokenSource.CreateLinkedTokenSource(Args);
+            using var Short = CancellationTokenSource.CreateLinkedTokenSource(Cancellation);
             Short.CancelAfter(TimeSpan.FromSeconds(10));
             var manifest = await Http_.GetFromJsonAsync<ManifestJson>("v1/surum", PayloadCommon.Json, Short.Token);
             return manifest?.ToManifest();

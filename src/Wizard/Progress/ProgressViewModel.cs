@@ -99,37 +99,37 @@ public sealed class ProgressViewModel : PageViewModel
         RelayCommand.Refresh();
     }
 
-    private void Apply(SetupStepProgress Args)
+    private void Apply(SetupStepProgress Report)
     {
         // Rollback is entered once, on the first rollback-phase report. It clears Steps, so
         // rollback steps are then appended as they report.
-        if (Args.Phase == SetupPhase.RollingBack && !RollingBack_)
+        if (Report.Phase == SetupPhase.RollingBack && !RollingBack_)
         {
             EnterRollback();
         }
 
         // A step id not yet listed is added in report order.
-        var Item = Steps.FirstOrDefault(X => X.StepId == Args.StepId);
+        var Item = Steps.FirstOrDefault(X => X.StepId == Report.StepId);
 
         if (Item is null)
         {
-            Item = new ProgressStepItem(Args.StepId, Args.Title);
+            Item = new ProgressStepItem(Report.StepId, Report.Title);
             Steps.Add(Item);
         }
 
-        Item.Apply(Args);
+        Item.Apply(Report);
 
-        if (Args.State == StepState.Running)
+        if (Report.State == StepState.Running)
         {
             // Cancellability follows the step that is currently running. Reports in other states
             // leave it unchanged.
-            CurrentCancellable_ = Args.Cancellable;
+            CurrentCancellable_ = Report.Cancellable;
             FooterNote = RollingBack_
                 ? "Geri alma durdurulamaz."
-                : Args.Cancellable ? null : "Bu adım kesilemez; bittiğinde vazgeçebilirsiniz.";
+                : Report.Cancellable ? null : "Bu adım kesilemez; bittiğinde vazgeçebilirsiniz.";
 
             // A long-running step shortens the subtitle and drops the time estimate.
-            if (Args.LongNote is not null)
+            if (Report.LongNote is not null)
             {
                 Subtitle = "Bu pencereyi kapatmayın.";
             }
@@ -217,14 +217,14 @@ public sealed class ProgressStepItem : ObservableObject
         private set => Set(ref LongNote_, value);
     }
 
-    public void Apply(SetupStepProgress Args)
+    public void Apply(SetupStepProgress Report)
     {
-        Title = Args.Title;
-        State = Args.State;
-        Detail = Args.Detail;
+        Title = Report.Title;
+        State = Report.State;
+        Detail = Report.Detail;
         // A report without a percentage shows 0.
-        Percent = Args.Percent ?? 0;
-        Indeterminate = Args.Indeterminate;
-        LongNote = Args.LongNote;
+        Percent = Report.Percent ?? 0;
+        Indeterminate = Report.Indeterminate;
+        LongNote = Report.LongNote;
     }
 }

@@ -157,11 +157,11 @@ public sealed class ResultViewModel : PageViewModel
     /// Shell execute hands a URL to the default browser and a file to its associated program. An
     /// empty string starts nothing.
     /// </summary>
-    private static void OpenShell(string Args)
+    private static void OpenShell(string Target)
     {
-        if (Args.Length > 0)
+        if (Target.Length > 0)
         {
-            Process.Start(new ProcessStartInfo(Args) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(Target) { UseShellExecute = true });
         }
     }
 }

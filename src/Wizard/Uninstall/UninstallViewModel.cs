@@ -94,16 +94,16 @@ public sealed class UninstallViewModel : PageViewModel
         RelayCommand.Refresh();
     }
 
-    private void Apply(SetupStepProgress Args)
+    private void Apply(SetupStepProgress Report)
     {
         // Reports are merged by StepId: the first report for a step adds a row and later ones
         // update it.
-        var Row = Steps.FirstOrDefault(X => X.StepId == Args.StepId);
+        var Row = Steps.FirstOrDefault(X => X.StepId == Report.StepId);
         if (Row is null)
         {
-            Row = new ProgressStepItem(Args.StepId, Args.Title);
+            Row = new ProgressStepItem(Report.StepId, Report.Title);
             Steps.Add(Row);
         }
-        Row.Apply(Args);
+        Row.Apply(Report);
     }
 }
