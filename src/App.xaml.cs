@@ -31,7 +31,7 @@ public partial class App : Application
         CultureInfo.DefaultThreadCurrentCulture = Culture;
 
         // Keeps the app alive while no window exists, because silent and monitor runs never open
-        // one. The wizard switches this at 76.
+        // one. The wizard switches this to OnMainWindowClose.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         Dictionary<string, string> Options = ParseOptions(Args.Args);

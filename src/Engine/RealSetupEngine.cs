@@ -76,7 +76,7 @@ public sealed class RealSetupEngine : ISetupEngine
         return new SetupInspection(Version, Installed, Manifest_ != null, Valid, Code);
     }
 
-    /// <summary>INSPECT — kurulum kaydı + sunucu DLL'i (DLL yoksa kurulu sayılmaz).</summary>
+    /// <summary>Kurulum kaydı + sunucu DLL'i (DLL yoksa kurulu sayılmaz).</summary>
     private InstalledState? ReadInstalled()
     {
         if (Config_ == null)
@@ -337,7 +337,7 @@ public sealed class RealSetupEngine : ISetupEngine
         }
     }
 
-    // §10 UPDATE AKIŞI — paket indirilip önkoşullar kurulduktan SONRA servisler durdurulur.
+    // Güncelleme akışı — paket indirilip önkoşullar kurulduktan SONRA servisler durdurulur.
 
     private async Task<SetupResult> UpdateAsync(SetupPlan Plan, IProgress<SetupStepProgress>? Progress, CancellationToken Cancellation)
     {
@@ -363,7 +363,7 @@ public sealed class RealSetupEngine : ISetupEngine
         string? BackupFolder = null;
         try
         {
-            // [2] Yedek
+            // Yedek
             Report(Progress, "backup", "Yedekleniyor", StepState.Running, Indeterminate: true, Cancellable: false);
             // The monitor is stopped before the services it watches; while it runs it would
             // restart LanvonexServer or LanvonexWorker in the middle of the backup move.
@@ -375,22 +375,22 @@ public sealed class RealSetupEngine : ISetupEngine
             // rollback instead of a simple restart.
             BackupFolder = Backup(Paths, OldVersion);
             Report(Progress, "backup", "Yedeklendi", StepState.Done, BackupFolder);
-            // [3] Dağıt
+            // Dağıt
             await ExtractAsync(Zip, Paths, Progress, Cancellation);
             // The old config.lanvonex and keys overwrite whatever the package ships, so site settings
             // survive the update.
             RestoreConfig(Paths, BackupFolder);
-            // [4] Kur + Başlat
+            // Kur + Başlat
             Report(Progress, "services", "Servisler başlatılıyor", StepState.Running, Indeterminate: true, Cancellable: false);
             Driver.Register(Paths, Config); // idempotent
             RegisterWorker(Paths);
             Driver.Start();
             StartWorker();
             Report(Progress, "services", "Servisler başlatıldı", StepState.Done);
-            // [5] Sağlık
+            // Sağlık
             await HealthAsync(Config, Driver, Progress);
             Downtime.Stop();
-            // [6] Kayıt
+            // Kayıt
             Config.Version = Plan.TargetVersion.ToString(3);
             Config.LastUpdated = DateTimeOffset.Now;
             Config.Save(Paths);
@@ -566,7 +566,7 @@ public sealed class RealSetupEngine : ISetupEngine
 
     // ---- Yedek · geri alma · izleme ----------------------------------------------------------
 
-    /// <summary>§10 [2]: app + worker klasörleri sürüm-tarih adlı yedek klasörüne taşınır.</summary>
+    /// <summary>app + worker klasörleri sürüm-tarih adlı yedek klasörüne taşınır.</summary>
     private string Backup(SetupPaths Paths, Version Version)
     {
         // The folder name is the version followed by a minute-resolution timestamp, e.g.

@@ -4,6 +4,6 @@ using System.Windows.Controls;
 namespace Lanvonex.Setup.Wizard;
 
 /// <summary>
-/// Un paso del indicador del asistente.
+/// Sihirbazın adım göstergesindeki bir adım.
 /// </summary>
 public sealed record StepIndicatorItem(string Label, bool IsActive, bool IsDone);
