@@ -37,7 +37,7 @@ namespace Lanvonex.Setup.Cli
                     // Defaults: folder C:\Lanvonex, port 80, and any "mode" other than exactly "iis"
                     // (case-sensitive) means Windows service.
                     Plan = new SetupPlan(SetupAction.Install, Inspection.PackageVersion, new InstallSettings(
-                        Folder: Options.GetValueOrDefault("klasor", @"C:\Lanvonex"),
+                        Folder: Options.GetValueOrDefault("klasor", SetupPaths.DefaultRoot),
                         Port: int.TryParse(Options.GetValueOrDefault("port"), out var P) ? P : 80,
                         Mode: Options.GetValueOrDefault("mode") == "iis" ? HostingMode.Iis : HostingMode.WindowsService,
                         PfxPath: null, PfxPassword: null, InstallationCode: Code));

@@ -152,7 +152,7 @@ public sealed class RealSetupEngine : ISetupEngine
         await Task.Run(() =>
         {
             // app_offline.htm — site isteği kesilir, dosya kilitleri bırakılır.
-            System.IO.File.WriteAllText(System.IO.Path.Combine(Site.PhysicalPath, "app_offline.htm"), "<html><body>SyvaLor taşınıyor</body></html>");
+            File.WriteAllText(Path.Combine(Site.PhysicalPath, "app_offline.htm"), "<html><body>SyvaLor taşınıyor</body></html>");
             // The pause gives the app time to unload after app_offline.htm appears, before the
             // pool stop and the move, which fail on locked files.
             Thread.Sleep(2000);
@@ -163,12 +163,12 @@ public sealed class RealSetupEngine : ISetupEngine
             MoveDirectory(Site.PhysicalPath, Paths.App);
             // The marker is removed at the new path; left in place, the site would keep serving
             // the offline page.
-            File.Delete(System.IO.Path.Combine(Paths.App, "app_offline.htm"));
+            File.Delete(Path.Combine(Paths.App, "app_offline.htm"));
             // Worker — eski servisin klasörü de yeni düzene taşınır.
             var Worker = WorkerImagePath();
             if (Worker != null && Directory.Exists(Path.GetDirectoryName(Worker)!))
             {
-                var WorkerDir = (Path.GetDirectoryName(Worker)!);
+                var WorkerDir = Path.GetDirectoryName(Worker)!;
                 // The worker is moved only when it is not already at Paths.Worker. The service is
                 // deleted first because RegisterWorker only creates a missing service and never
                 // changes an existing one's path, so the later update recreates it at
@@ -319,7 +319,7 @@ public sealed class RealSetupEngine : ISetupEngine
             Paths_ = Paths;
             Config_ = Config;
             Log_.Info("Kurulum tamamlandı.");
-            return new SetupResult(SetupOutcome.Installed, Plan.TargetVersion, Address(Config), null, null, Log_.Path, null, new[] { "LanvonexServer", WorkerServiceName, MonitorServiceName });
+            return new SetupResult(SetupOutcome.Installed, Plan.TargetVersion, Address(Config), null, null, Log_.Path, null, new[] { WindowsServiceDriver.ServiceName, WorkerServiceName, MonitorServiceName });
         }
         catch (OperationCanceledException)
         {
@@ -401,7 +401,7 @@ public sealed class RealSetupEngine : ISetupEngine
             PruneBackups(Paths);
             RegisterMonitor(Paths);
             Log_.Info($"Güncelleme tamamlandı; kesinti {Downtime.Elapsed.TotalSeconds:0} sn.");
-            return new SetupResult(SetupOutcome.Updated, Plan.TargetVersion, null, Downtime.Elapsed, BackupFolder, Log_.Path, null, new[] { "LanvonexServer", WorkerServiceName, MonitorServiceName });
+            return new SetupResult(SetupOutcome.Updated, Plan.TargetVersion, null, Downtime.Elapsed, BackupFolder, Log_.Path, null, new[] { WindowsServiceDriver.ServiceName, WorkerServiceName, MonitorServiceName });
         }
         catch (Exception E)
         {
@@ -432,7 +432,7 @@ public sealed class RealSetupEngine : ISetupEngine
                     ? $"Vazgeçtiniz. Değişiklikler geri alındı ve {OldVersion.ToString(3)} yeniden başlatıldı."
                     : $"{Reason} Değişiklikler geri alındı ve {OldVersion.ToString(3)} yeniden başlatıldı.";
             return RolledBack
-                    ? new SetupResult(SetupOutcome.RolledBack, OldVersion, null, null, null, Log_.Path, Message, new[] { "LanvonexServer", WorkerServiceName })
+                    ? new SetupResult(SetupOutcome.RolledBack, OldVersion, null, null, null, Log_.Path, Message, new[] { WindowsServiceDriver.ServiceName, WorkerServiceName })
                     : new SetupResult(SetupOutcome.Failed, OldVersion, null, null, null, Log_.Path, $"{Reason} Geri alma da tamamlanamadı — yedek: {BackupFolder}");
         }
     }
@@ -609,7 +609,7 @@ public sealed class RealSetupEngine : ISetupEngine
     }
 
     /// <summary>Yeni dosyaları siler, yedeği geri taşır, servisleri başlatır ve sağlığı denetler.</summary>
-    private async Task<bool> RollBackAsync(SetupPaths Paths, Hosting.IHostingDriver Driver, string BackupFolder, SetupConfig Config, IProgress<SetupStepProgress>? Progress)
+    private async Task<bool> RollBackAsync(SetupPaths Paths, IHostingDriver Driver, string BackupFolder, SetupConfig Config, IProgress<SetupStepProgress>? Progress)
     {
         try
         {
@@ -649,7 +649,7 @@ public sealed class RealSetupEngine : ISetupEngine
     // ---- Sağlık + olay günlüğü ---------------------------------------------------------------
 
     /// <summary>Sağlık kontrolü; geçmezse olay günlüğü dökülür ve hata fırlatılır.</summary>
-    private async Task HealthAsync(SetupConfig Config, Hosting.IHostingDriver Driver, IProgress<SetupStepProgress>? Progress)
+    private async Task HealthAsync(SetupConfig Config, IHostingDriver Driver, IProgress<SetupStepProgress>? Progress)
     {
         Report(Progress, "health", "Sağlık kontrolü", StepState.Running, Indeterminate: true, Cancellable: false);
         // Since is set one minute before the probe begins. The dump therefore covers the start
@@ -667,7 +667,7 @@ public sealed class RealSetupEngine : ISetupEngine
     }
 
     /// <summary>/saglik adresini "ok" dönene dek yoklar; arada sunucunun çalıştığını denetler.</summary>
-    private async Task<bool> ProbeHealthAsync(SetupConfig Config, Hosting.IHostingDriver Driver)
+    private async Task<bool> ProbeHealthAsync(SetupConfig Config, IHostingDriver Driver)
     {
         using var Handler = new HttpClientHandler
         {
@@ -762,7 +762,7 @@ public sealed class RealSetupEngine : ISetupEngine
         }
     }
 
-    private void Cleanup(SetupPaths Paths, Hosting.IHostingDriver Driver, bool DeleteFiles)
+    private void Cleanup(SetupPaths Paths, IHostingDriver Driver, bool DeleteFiles)
     {
         try
         {
@@ -870,7 +870,7 @@ public sealed class RealSetupEngine : ISetupEngine
         return Paths.SetupExe;
     }
 
-    private Hosting.IHostingDriver Driver(SetupPaths Paths, SetupConfig Config)
+    private IHostingDriver Driver(SetupPaths Paths, SetupConfig Config)
     {
         if (Config.Mode == HostingMode.WindowsService)
         {
@@ -880,7 +880,7 @@ public sealed class RealSetupEngine : ISetupEngine
         return new IisDriver(Paths, Config, Iis_, Features_, Bundle_, Certificates_, Runner_, Log_);
     }
 
-    private async Task InstallPrerequisitesAsync(Hosting.IHostingDriver Driver, string Zip, IProgress<SetupStepProgress>? Progress)
+    private async Task InstallPrerequisitesAsync(IHostingDriver Driver, string Zip, IProgress<SetupStepProgress>? Progress)
     {
         var NeedRuntime = !HostingBundleInstaller.IsRuntimeInstalled();
         // Windows features are checked only in IIS mode; the runtime check applies to both modes.
@@ -926,7 +926,7 @@ public sealed class RealSetupEngine : ISetupEngine
         }
     }
 
-    private void TryStart(Hosting.IHostingDriver Driver)
+    private void TryStart(IHostingDriver Driver)
     {
         try
         {
@@ -940,7 +940,7 @@ public sealed class RealSetupEngine : ISetupEngine
         }
     }
 
-    private void TryStop(Hosting.IHostingDriver Driver)
+    private void TryStop(IHostingDriver Driver)
     {
         try
         {

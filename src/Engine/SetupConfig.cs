@@ -23,7 +23,7 @@ namespace Lanvonex.Setup.Engine
         public HostingMode Mode { get; set; }
 
         [JsonPropertyName("klasor")]
-        public string Folder { get; set; } = "C:\\Lanvonex";
+        public string Folder { get; set; } = SetupPaths.DefaultRoot;
 
         [JsonPropertyName("port")]
         public int Port { get; set; } = 80;

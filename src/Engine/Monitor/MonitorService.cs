@@ -149,7 +149,7 @@ public sealed class MonitorService : ServiceBase
     {
         // app.config ya da config.lanvonex varsa Worker yapılandırılmış sayılır.
         var ConfigExists = File.Exists(Paths.AppConfig) || File.Exists(Path.Combine(Paths.Worker, "config.lanvonex"));
-        var Running = Services.IsRunning("LanvonexWorker");
+        var Running = Services.IsRunning(RealSetupEngine.WorkerServiceName);
         var HeartbeatFile = Path.Combine(Paths.Worker, "yasiyor.txt");
         DateTime? Heartbeat = File.Exists(HeartbeatFile) ? File.GetLastWriteTime(HeartbeatFile) : null;
         if (Running && Heartbeat is null)
@@ -163,17 +163,17 @@ public sealed class MonitorService : ServiceBase
             case WatchDecision.Restart:
                 if (!Running)
                 {
-                    if (Services.Exists("LanvonexWorker"))
+                    if (Services.Exists(RealSetupEngine.WorkerServiceName))
                     {
                         Log.Intervention("LanvonexWorker çalışmıyor (config.lanvonex var); başlatılıyor.");
-                        Services.Start("LanvonexWorker");
+                        Services.Start(RealSetupEngine.WorkerServiceName);
                     }
                 }
                 else
                 {
                     Log.Intervention($"LanvonexWorker heartbeat'i eski ({Heartbeat:HH:mm:ss}); yeniden başlatılıyor.");
-                    Services.Stop("LanvonexWorker");
-                    Services.Start("LanvonexWorker");
+                    Services.Stop(RealSetupEngine.WorkerServiceName);
+                    Services.Start(RealSetupEngine.WorkerServiceName);
                 }
                 break;
             case WatchDecision.Exhausted:

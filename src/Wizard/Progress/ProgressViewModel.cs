@@ -85,8 +85,7 @@ public sealed class ProgressViewModel : PageViewModel
     {
         // Progress<T> captures the synchronization context current at construction and invokes
         // Apply through it.
-        var Progress_ = new Progress<SetupStepProgress>(Apply);
-        var Outcome = await Wizard.Engine.RunAsync(Plan_, Progress_, Cancellation_.Token);
+        var Outcome = await Wizard.Engine.RunAsync(Plan_, new Progress<SetupStepProgress>(Apply), Cancellation_.Token);
 
         await Wizard.ShowResultAsync(Plan_, Outcome);
     }

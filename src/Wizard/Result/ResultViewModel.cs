@@ -44,10 +44,10 @@ public sealed class ResultViewModel : PageViewModel
                     Plan.Settings?.Mode == HostingMode.Iis ? "IIS · site çalışıyor" : "Windows servisi · LanvonexServer çalışıyor"),
                 new ResultRow(
                     "Worker",
-                    (Result.RunningServices?.Contains("LanvonexWorker") == true)
+                    Result.RunningServices?.Contains(RealSetupEngine.WorkerServiceName) == true
                         ? "LanvonexWorker çalışıyor"
                         : "LanvonexWorker kuruldu · tarayıcıdaki kurulum sihirbazı bitince başlar"),
-                new ResultRow("Klasör", Plan.Settings?.Folder ?? @"C:\Lanvonex"),
+                new ResultRow("Klasör", Plan.Settings?.Folder ?? SetupPaths.DefaultRoot),
             ],
 
             ResultKind.Updated =>

@@ -13,7 +13,7 @@ public sealed class SettingsViewModel : PageViewModel
 {
     private const int SuggestedPort = 5189;
 
-    private string Folder_ = "C:\\Lanvonex";
+    private string Folder_ = SetupPaths.DefaultRoot;
     private string PortText_ = "80";
     private bool PortBusy_;
     private string? PortWarning_;

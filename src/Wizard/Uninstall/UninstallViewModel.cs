@@ -13,7 +13,7 @@ public sealed class UninstallViewModel : PageViewModel
     public UninstallViewModel(WizardViewModel Wizard) : base(Wizard)
     {
         // With nothing installed, the listed paths fall back to the default root.
-        string Root = Wizard.Inspection?.Installed?.Folder ?? @"C:\Lanvonex";
+        string Root = Wizard.Inspection?.Installed?.Folder ?? SetupPaths.DefaultRoot;
         Removed = new[]
         {
             Path.Combine(Root, "app"),

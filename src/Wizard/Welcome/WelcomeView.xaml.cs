@@ -1,4 +1,3 @@
-using System.Windows;
 using System.Windows.Controls;
 
 namespace Lanvonex.Setup.Wizard.Welcome;
@@ -11,6 +10,6 @@ public partial class WelcomeView : UserControl
         // Focus waits for Loaded, since IsVisible is false before the styled TextBox is shown;
         // only one code box is visible for a given Kind.
         Loaded += (_, _) =>
-            (CodeInstall.IsVisible ? (UIElement)CodeInstall : CodeRenew).Focus();
+            (CodeInstall.IsVisible ? CodeInstall : CodeRenew).Focus();
     }
 }

@@ -79,7 +79,7 @@ public sealed class WelcomeViewModel : PageViewModel
 
     public string PackageVersion => Inspection_.PackageVersion.ToString(3);
     public string InstalledVersion => Inspection_.Installed?.Version.ToString(3) ?? "";
-    public string Folder => Inspection_.Installed?.Folder ?? @"C:\Lanvonex";
+    public string Folder => Inspection_.Installed?.Folder ?? SetupPaths.DefaultRoot;
 
     public string HostingSummary
     {
