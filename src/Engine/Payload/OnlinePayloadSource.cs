@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Lanvonex.Setup.Engine.Payload;
 
 namespace Lanvonex.Setup.Engine.Payload;
 
